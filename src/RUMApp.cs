@@ -14,6 +14,7 @@ using System.Windows.Media.Imaging;
 using System.IO;
 using System.Reflection;
 using BeldeVel.Services;
+using BeldeVel.Localization;
 
 namespace BeldeVel
 {

@@ -17,6 +17,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RUM.Models;
 using BeldeVel.Services;
+using BeldeVel.Localization;
 using BeldeVel.UI;
 using WpfWindow = System.Windows.Window;
 using WpfMessageBox = System.Windows.MessageBox;

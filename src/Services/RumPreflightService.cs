@@ -13,6 +13,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using BeldeVel.Models;
+using BeldeVel.Localization;
 
 namespace BeldeVel.Services
 {

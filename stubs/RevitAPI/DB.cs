@@ -21,6 +21,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
         private long _nextId = 1;
         public string Title { get; set; } = "Document";
+        public bool IsFamilyDocument { get; set; }
         public IEnumerable<Element> Elements => _elements.Values;
 
         public T Add<T>(T element) where T : Element
@@ -47,5 +48,17 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         public string SheetNumber { get; set; } = "";
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class ElementSet : List<Element> { }
+    public class CategorySet : List<Category> { }
+
+    public class Category
+    {
+        public string Name { get; set; } = "";
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
     }
 }

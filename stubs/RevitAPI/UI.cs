@@ -1,0 +1,163 @@
+// Stand-in for the Revit API (Autodesk.Revit.UI, .ApplicationServices, .DB.Events, .UI.Events):
+// ribbon calls record tabs, panels and push buttons; TaskDialog.Show writes to the console.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public class ControlledApplication
+    {
+        public event EventHandler<Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs> ApplicationInitialized;
+
+        /// <summary>What Revit does once it has started: raises ApplicationInitialized with the application as sender.</summary>
+        public void RaiseApplicationInitialized(Application app) =>
+            ApplicationInitialized?.Invoke(app, new Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs());
+    }
+
+    public class Application : ControlledApplication
+    {
+        public List<Document> Documents { get; } = new List<Document>();
+    }
+}
+
+namespace Autodesk.Revit.DB.Events
+{
+    public class ApplicationInitializedEventArgs : EventArgs { }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class IdlingEventArgs : EventArgs { }
+}
+
+namespace Autodesk.Revit.UI
+{
+    using Autodesk.Revit.ApplicationServices;
+
+    public enum Result { Succeeded, Failed, Cancelled }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalCommandAvailability
+    {
+        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+    }
+
+    public class UIControlledApplication
+    {
+        private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
+
+        public Application ControlledApplication { get; } = new Application();
+        public IReadOnlyDictionary<string, List<RibbonPanel>> Tabs => _tabs;
+
+        public void CreateRibbonTab(string tabName)
+        {
+            if (_tabs.ContainsKey(tabName))
+                throw new ArgumentException("A tab named " + tabName + " already exists.");
+            _tabs[tabName] = new List<RibbonPanel>();
+        }
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName) =>
+            _tabs.TryGetValue(tabName, out var panels) ? panels.ToList() : throw new ArgumentException("No tab named " + tabName + ".");
+
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            var panels = _tabs.TryGetValue(tabName, out var p) ? p : throw new ArgumentException("No tab named " + tabName + ".");
+            if (panels.Any(x => x.Name == panelName))
+                throw new ArgumentException("A panel named " + panelName + " already exists.");
+            var panel = new RibbonPanel(panelName);
+            panels.Add(panel);
+            return panel;
+        }
+    }
+
+    public class RibbonPanel
+    {
+        public RibbonPanel(string name) { Name = name; }
+        public string Name { get; }
+        public List<RibbonItem> Items { get; } = new List<RibbonItem>();
+
+        public RibbonItem AddItem(RibbonItemData itemData)
+        {
+            RibbonItem item = itemData is PushButtonData data ? new PushButton(data) : new RibbonItem(itemData.Name);
+            Items.Add(item);
+            return item;
+        }
+    }
+
+    public class RibbonItemData
+    {
+        public RibbonItemData(string name) { Name = name; }
+        public string Name { get; }
+    }
+
+    public class PushButtonData : RibbonItemData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
+        {
+            Text = text;
+            AssemblyName = assemblyName;
+            ClassName = className;
+        }
+        public string Text { get; set; }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+        public string AvailabilityClassName { get; set; }
+    }
+
+    public class RibbonItem
+    {
+        public RibbonItem(string name) { Name = name; }
+        public string Name { get; }
+        public string ToolTip { get; set; }
+    }
+
+    public class PushButton : RibbonItem
+    {
+        public PushButton(PushButtonData data) : base(data.Name) { Data = data; }
+        public PushButtonData Data { get; }
+        public System.Windows.Media.ImageSource Image { get; set; }
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+    }
+
+    public static class TaskDialog
+    {
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            Console.WriteLine("[" + title + "] " + mainInstruction);
+            return TaskDialogResult.Close;
+        }
+    }
+
+    public enum TaskDialogResult { None, Ok, Cancel, Yes, No, Close }
+
+    public class UIApplication
+    {
+        public UIApplication(Application application) { Application = application; }
+        public Application Application { get; }
+        public UIDocument ActiveUIDocument { get; set; }
+        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+
+    public class ExternalCommandData
+    {
+        public UIApplication Application { get; set; }
+    }
+}
