@@ -1,0 +1,90 @@
+#!/usr/bin/env python3
+"""Stand-in for the RUM platform: a small local HTTP server answering the routes the add-in
+calls, from the users, projects and parameter catalogue in seed.json beside it.
+
+    python3 stubs/RumServer/rum_server.py PORT
+then point the add-in at it with RUM_API_BASE_URL=http://127.0.0.1:PORT
+"""
+import json, os, secrets, sys
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import urlparse, parse_qs
+
+SEED = json.load(open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "seed.json"), encoding="utf-8"))
+SESSIONS = {}  # token -> user email
+
+
+class Handler(BaseHTTPRequestHandler):
+    def log_message(self, *args):
+        pass
+
+    def reply(self, status, body):
+        data = json.dumps(body).encode("utf-8")
+        self.send_response(status)
+        self.send_header("Content-Type", "application/json; charset=utf-8")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def session_user(self):
+        token = None
+        for part in (self.headers.get("Cookie") or "").split(";"):
+            name, _, value = part.strip().partition("=")
+            if name == "portal_session":
+                token = value
+        auth = self.headers.get("Authorization") or ""
+        if auth.startswith("Bearer "):
+            token = auth[7:].strip()
+        email = SESSIONS.get(token)
+        return next((u for u in SEED["users"] if u["email"] == email), None)
+
+    def route(self, method):
+        url = urlparse(self.path)
+        q = {k: v[0] for k, v in parse_qs(url.query).items()}
+        mode = q.get("mode", "")
+        length = int(self.headers.get("Content-Length") or 0)
+        raw = self.rfile.read(length) if length else b""
+
+        if url.path == "/api/rum_plugin_auth_api.php" and mode == "password_login" and method == "POST":
+            try:
+                body = json.loads(raw or b"{}")
+            except ValueError:
+                return self.reply(400, {"ok": False, "message": "Invalid JSON body."})
+            user = next((u for u in SEED["users"] if u["email"].lower() == str(body.get("email", "")).strip().lower()), None)
+            if user is None or user["password"] != body.get("password"):
+                return self.reply(401, {"ok": False, "message": "Wrong email or password."})
+            token = secrets.token_hex(16)
+            SESSIONS[token] = user["email"]
+            return self.reply(200, {"ok": True, "cookie_header": "portal_session=" + token})
+
+        if url.path == "/api/rum_parameters_api.php":
+            catalog = SEED["parameters"]
+            if mode != "all":
+                include_core = q.get("include_core") == "1"
+                catalog = [p for p in catalog if str(p.get("discipline_id")) == q.get("discipline_id")
+                           or (include_core and p.get("is_core"))]
+            return self.reply(200, {"ok": True, "data": catalog})
+
+        user = self.session_user()
+        if url.path == "/api/rum_admin_api.php":
+            if user is None:
+                return self.reply(401, {"ok": False, "error": "unauthorized"})
+            if mode == "me":
+                return self.reply(200, {"ok": True, "user": {k: v for k, v in user.items() if k != "password"}})
+            if mode == "list_projects":
+                projects = [p for p in SEED["projects"] if user["email"] in p["members"]]
+                return self.reply(200, {"ok": True, "projects": [
+                    {k: v for k, v in p.items() if k != "members"} for p in projects]})
+        return self.reply(404, {"ok": False, "error": "no route " + url.path})
+
+    def do_GET(self):
+        self.route("GET")
+
+    def do_POST(self):
+        self.route("POST")
+
+
+if __name__ == "__main__":
+    port = int(sys.argv[1]) if len(sys.argv) > 1 else 8765
+    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
+    print("RUM stand-in listening on http://127.0.0.1:%d" % port, flush=True)
+    server.serve_forever()
