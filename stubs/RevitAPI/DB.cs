@@ -22,6 +22,8 @@ namespace Autodesk.Revit.DB
         private long _nextId = 1;
         public string Title { get; set; } = "Document";
         public bool IsFamilyDocument { get; set; }
+        public string PathName { get; set; } = "";
+        public ProjectInfo ProjectInformation { get; set; }
         public IEnumerable<Element> Elements => _elements.Values;
 
         public T Add<T>(T element) where T : Element
@@ -41,7 +43,10 @@ namespace Autodesk.Revit.DB
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; }
         public virtual string Name { get; set; } = "";
+        public string UniqueId { get; set; } = Guid.NewGuid().ToString();
     }
+
+    public class ProjectInfo : Element { }
 
     public class View : Element { }
 
