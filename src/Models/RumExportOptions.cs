@@ -2,7 +2,6 @@
  * Holds the user's export choices for geometry, sheet PDF/SVG output, cloud-folder upload and the
  * platform upload, and decides which folder the sheet files go to.
  */
-using AEC.Services;
 
 namespace BeldeVel.Models
 {

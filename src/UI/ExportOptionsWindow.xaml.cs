@@ -877,7 +877,7 @@ namespace BeldeVel.UI
             Options.UploadSheetsToRumPlatform =
                 wantSheetsPdf && (UploadSheetsToRumPlatformCheck?.IsChecked == true);
             Options.SheetExportScope = SheetsScopeRumPublishRadio?.IsChecked == true
-                ? RumSheetExportScope.RumPublish
+                ? RumSheetExportScope.RumPublishOnly
                 : RumSheetExportScope.All;
             // These two plumbing settings are fixed here and are not exposed in the dialog.
             Options.PlumbingFixturesUseBoundingBoxOnly = false;
