@@ -11,6 +11,7 @@ namespace BeldeVel.Localization
 {
     public static class RumUiPreferences
     {
+        /// <summary>"es", "en" or null when no valid choice is stored.</summary>
         private static string _storedLanguage;
 
         private static string PreferencesPath => Path.Combine(
@@ -18,7 +19,7 @@ namespace BeldeVel.Localization
 
         /// <summary>"es" or "en".</summary>
         public static string EffectiveLanguage =>
-            Normalize(_storedLanguage)
+            _storedLanguage
             ?? (CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es" ? "es" : "en");
 
         public static bool IsSpanish => EffectiveLanguage == "es";
@@ -28,7 +29,7 @@ namespace BeldeVel.Localization
             try
             {
                 _storedLanguage = File.Exists(PreferencesPath)
-                    ? JObject.Parse(File.ReadAllText(PreferencesPath)).Value<string>("language")
+                    ? Normalize(JObject.Parse(File.ReadAllText(PreferencesPath)).Value<string>("language"))
                     : null;
             }
             catch

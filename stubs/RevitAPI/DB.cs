@@ -48,16 +48,6 @@ namespace Autodesk.Revit.DB
 
     public class ProjectInfo : Element { }
 
-    public class View : Element { }
-
-    public class ViewSheet : View
-    {
-        public string SheetNumber { get; set; } = "";
-    }
-}
-
-namespace Autodesk.Revit.DB
-{
     public class ElementSet : List<Element> { }
     public class CategorySet : List<Category> { }
 
@@ -65,5 +55,12 @@ namespace Autodesk.Revit.DB
     {
         public string Name { get; set; } = "";
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public class View : Element { }
+
+    public class ViewSheet : View
+    {
+        public string SheetNumber { get; set; } = "";
     }
 }

@@ -10,16 +10,9 @@ namespace Autodesk.Revit.ApplicationServices
     public class ControlledApplication
     {
         public event EventHandler<Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs> ApplicationInitialized;
-
-        /// <summary>What Revit does once it has started: raises ApplicationInitialized with the application as sender.</summary>
-        public void RaiseApplicationInitialized(Application app) =>
-            ApplicationInitialized?.Invoke(app, new Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs());
     }
 
-    public class Application : ControlledApplication
-    {
-        public List<Document> Documents { get; } = new List<Document>();
-    }
+    public class Application : ControlledApplication { }
 }
 
 namespace Autodesk.Revit.DB.Events
@@ -68,18 +61,20 @@ namespace Autodesk.Revit.UI
             _tabs[tabName] = new List<RibbonPanel>();
         }
 
-        public List<RibbonPanel> GetRibbonPanels(string tabName) =>
-            _tabs.TryGetValue(tabName, out var panels) ? panels.ToList() : throw new ArgumentException("No tab named " + tabName + ".");
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => PanelsOf(tabName).ToList();
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
-            var panels = _tabs.TryGetValue(tabName, out var p) ? p : throw new ArgumentException("No tab named " + tabName + ".");
+            var panels = PanelsOf(tabName);
             if (panels.Any(x => x.Name == panelName))
                 throw new ArgumentException("A panel named " + panelName + " already exists.");
             var panel = new RibbonPanel(panelName);
             panels.Add(panel);
             return panel;
         }
+
+        private List<RibbonPanel> PanelsOf(string tabName) =>
+            _tabs.TryGetValue(tabName, out var panels) ? panels : throw new ArgumentException("No tab named " + tabName + ".");
     }
 
     public class RibbonPanel
