@@ -33,7 +33,7 @@ namespace BeldeVel
                 WpfBootstrap.EnsureApplication();
                 UIApplication uiapp = commandData.Application;
                 // A refused sign-in returns Cancelled, not Failed, so Revit shows no error text.
-                if (!RumAccessGate.EnsureAuthenticated(uiapp, "Import data from RUM", bypassGate: false))
+                if (!RumAccessGate.EnsureAuthenticated(uiapp, "Import data from RUM", forceRevalidation: false))
                 {
                     return Result.Cancelled;
                 }
@@ -67,7 +67,7 @@ namespace BeldeVel
                     // Cada vez que el script avanza, actualizamos la ventana
                     win.UpdateMessage(msg);
                     DoEvents(win);
-                }, showRequestError: true);
+                }, forceRefreshCatalog: true);
 
                 // The issue-status binding runs only after a successful import, and its outcome
                 // does not change the result this command returns.

@@ -31,7 +31,7 @@ public class RumAuthStore
         SaveProtected(_tokenPath, token);
     }
 
-    public string GetToken()
+    public virtual string GetToken()
     {
         return ReadProtected(_tokenPath);
     }
@@ -46,7 +46,7 @@ public class RumAuthStore
         SaveProtected(_sessionCookiePath, cookieHeader);
     }
 
-    public string GetSessionCookieHeader()
+    public virtual string GetSessionCookieHeader()
     {
         return ReadProtected(_sessionCookiePath);
     }

@@ -11,6 +11,7 @@ namespace BeldeVel.UI
     {
         public BeldeVelOrb()
         {
+            InitializeComponent();
         }
     }
 }

@@ -8,7 +8,6 @@
  */
 using System.Windows;
 using Autodesk.Revit.UI;
-using BeldeVel.Dependencies;
 
 namespace BeldeVel.UI
 {

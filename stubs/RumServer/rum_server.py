@@ -74,6 +74,17 @@ class Handler(BaseHTTPRequestHandler):
                 projects = [p for p in SEED["projects"] if user["email"] in p["members"]]
                 return self.reply(200, {"ok": True, "projects": [
                     {k: v for k, v in p.items() if k != "members"} for p in projects]})
+        if url.path in ("/AI/u_chat.php", "/AI/u_backend.php") and method == "POST":
+            if user is None:
+                return self.reply(401, {"ok": False, "error": "unauthorized"})
+            body = json.loads(raw or b"{}")
+            words = len(str(body.get("message", "")).split())
+            if url.path == "/AI/u_chat.php":
+                return self.reply(200, {"ok": True, "reply": "%s, recibido en %s (%d palabras): %s" % (
+                    user["display_name"], body.get("context"), words, body.get("message"))})
+            page = body.get("page") or {}
+            return self.reply(200, {"ok": True, "data": {"reply": "%s @ %s [%s]: %s" % (
+                page.get("tool"), page.get("path"), (body.get("state") or {}).get("copilotMode"), body.get("message"))}})
         return self.reply(404, {"ok": False, "error": "no route " + url.path})
 
     def do_GET(self):
