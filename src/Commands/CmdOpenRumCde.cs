@@ -15,13 +15,19 @@ namespace BeldeVel.Commands
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
+            return OpenProjectPage(commandData.Application, "RÜM CDE", RumEndpoints.BimOfficeUrlForProject);
+        }
+
+        /// <summary>After the access gate, opens the page that urlForProject gives for the session's project.</summary>
+        internal static Result OpenProjectPage(UIApplication uiapp, string featureName, Func<string, string> urlForProject)
+        {
             WpfBootstrap.EnsureApplication();
-            if (!RumAccessGate.EnsureAuthenticated(commandData.Application, "RÜM CDE"))
+            if (!RumAccessGate.EnsureAuthenticated(uiapp, featureName))
             {
                 return Result.Cancelled;
             }
 
-            var url = RumEndpoints.BimOfficeUrlForProject(RumSessionContext.CurrentProject?.ProjectId);
+            var url = urlForProject(RumSessionContext.CurrentProject?.ProjectId);
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             return Result.Succeeded;
         }

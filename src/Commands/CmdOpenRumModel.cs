@@ -2,11 +2,9 @@
  * Ribbon Open RÜM model: after the access gate, opens the current project's 3D model coordination
  * page on the portal in the default browser.
  */
-using System.Diagnostics;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using BeldeVel.Services;
 
 namespace BeldeVel.Commands
 {
@@ -15,15 +13,7 @@ namespace BeldeVel.Commands
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            WpfBootstrap.EnsureApplication();
-            if (!RumAccessGate.EnsureAuthenticated(commandData.Application, "RÜM Model"))
-            {
-                return Result.Cancelled;
-            }
-
-            var url = RumEndpoints.BimIssuesManagementUrlForProject(RumSessionContext.CurrentProject?.ProjectId);
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-            return Result.Succeeded;
+            return CmdOpenRumCde.OpenProjectPage(commandData.Application, "RÜM Model", RumEndpoints.BimIssuesManagementUrlForProject);
         }
     }
 }
