@@ -11,6 +11,7 @@ from urllib.parse import urlparse, parse_qs
 
 SEED = json.load(open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "seed.json"), encoding="utf-8"))
 SESSIONS = {}  # token -> user email
+ISSUES = {}  # project id -> {issue id -> issue}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -74,6 +75,39 @@ class Handler(BaseHTTPRequestHandler):
                 projects = [p for p in SEED["projects"] if user["email"] in p["members"]]
                 return self.reply(200, {"ok": True, "projects": [
                     {k: v for k, v in p.items() if k != "members"} for p in projects]})
+        if url.path == "/api/rum_bim_issues_api.php":
+            if user is None:
+                return self.reply(401, {"ok": False, "message": "AUTH_REQUIRED"})
+            try:
+                body = json.loads(raw or b"{}") if method == "POST" else {}
+            except ValueError:
+                return self.reply(400, {"ok": False, "message": "Invalid JSON body."})
+            pid = str(body.get("project_id") or q.get("project_id") or "")
+            if not pid:
+                return self.reply(400, {"ok": False, "message": "PROJECT_REQUIRED"})
+            if not any(p["project_id"] == pid and user["email"] in p["members"] for p in SEED["projects"]):
+                return self.reply(403, {"ok": False, "message": "PROJECT_NOT_ALLOWED"})
+            meta = SEED["bim_issue_meta"]
+            issues = ISSUES.setdefault(pid, {})
+            if mode == "meta":
+                return self.reply(200, dict(meta, ok=True))
+            if mode == "list":
+                items = [i for i in issues.values() if q.get("mine") != "1" or i.get("assignee") in (user["email"], user["display_name"])]
+                needle = q.get("q", "").lower()
+                items = [i for i in items if needle in json.dumps(list(i.values()), ensure_ascii=False).lower()]
+                return self.reply(200, {"ok": True, "items": items[:int(q.get("limit") or 500)], "count": len(items)})
+            if mode == "save" and method == "POST":
+                if not str(body.get("title") or "").strip():
+                    return self.reply(400, {"ok": False, "message": "El issue necesita un título."})
+                for key, allowed in (("status", "statuses"), ("priority", "priorities"), ("validation_status", "validation_statuses")):
+                    if body.get(key) and body[key] not in meta[allowed]:
+                        return self.reply(400, {"ok": False, "message": "Valor no válido en %s: %s" % (key, body[key])})
+                issue_id = int(body.get("id") or max(map(int, issues), default=0) + 1)
+                if body.get("id") and str(issue_id) not in issues:
+                    return self.reply(404, {"ok": False, "message": "Issue %d no existe." % issue_id})
+                issues[str(issue_id)] = dict(issues.get(str(issue_id), {}), **body)
+                issues[str(issue_id)].update(id=str(issue_id), project_id=pid)
+                return self.reply(200, {"ok": True, "id": issue_id})
         if url.path in ("/AI/u_chat.php", "/AI/u_backend.php") and method == "POST":
             if user is None:
                 return self.reply(401, {"ok": False, "error": "unauthorized"})

@@ -11,17 +11,8 @@ namespace BeldeVel.Tests
 
         public RumAssistantTests(RumServerFixture server) => _server = server;
 
-        /// <summary>Holds the session in memory: the DPAPI store the add-in uses is Windows-only.</summary>
-        private sealed class SessionStore : RumAuthStore
-        {
-            private readonly string _cookie;
-            public SessionStore(string cookie) => _cookie = cookie;
-            public override string GetToken() => null;
-            public override string GetSessionCookieHeader() => _cookie;
-        }
-
         private RumAssistantService Service(string cookie) =>
-            new RumAssistantService(new RumApiClient(new RumApiOptions { BaseUrl = _server.BaseUrl }, new SessionStore(cookie)));
+            new RumAssistantService(new RumApiClient(new RumApiOptions { BaseUrl = _server.BaseUrl }, new TestSessionStore(cookie)));
 
         [Fact]
         public async Task Chat_and_copilot_replies_are_read()

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using BeldeVel.Services;
 
 namespace BeldeVel.Tests
 {
@@ -32,5 +33,14 @@ namespace BeldeVel.Tests
             _process.Kill();
             _process.Dispose();
         }
+    }
+
+    /// <summary>Holds the session in memory: the DPAPI store the add-in uses is Windows-only.</summary>
+    public sealed class TestSessionStore : RumAuthStore
+    {
+        private readonly string _cookie;
+        public TestSessionStore(string cookie) => _cookie = cookie;
+        public override string GetToken() => null;
+        public override string GetSessionCookieHeader() => _cookie;
     }
 }
