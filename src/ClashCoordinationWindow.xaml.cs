@@ -471,10 +471,9 @@ namespace BeldeVel
 
         private void BtnSelectRevit_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            // Passes both element fields as shown in the grid. The result of the selection attempt
-            // is discarded.
+            // Passes both element fields as shown in the grid.
             if (GridIssues.SelectedItem is BimCoordinationIssueRow row)
-                _ = CoordinationIssueRevitSelection.TrySelectIssueElements(_uiapp, row.ElementA, row.ElementB);
+                CoordinationIssueRevitSelection.TrySelectIssueElements(_uiapp, row.ElementA, row.ElementB);
         }
 
         private void BtnClose_Click(object sender, System.Windows.RoutedEventArgs e)

@@ -2,6 +2,7 @@
 // over an in-memory document that code or tests fill.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -44,6 +45,80 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; }
         public virtual string Name { get; set; } = "";
         public string UniqueId { get; set; } = Guid.NewGuid().ToString();
+        /// <summary>What get_Geometry returns; code or tests set it.</summary>
+        public GeometryElement Geometry { get; set; }
+        public GeometryElement get_Geometry(Options options) => Geometry;
+    }
+
+    public class Options
+    {
+        public bool ComputeReferences { get; set; }
+        public View View { get; set; }
+    }
+
+    public class GeometryObject { }
+
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    {
+        public List<GeometryObject> Objects { get; } = new List<GeometryObject>();
+        public IEnumerator<GeometryObject> GetEnumerator() => Objects.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class GeometryInstance : GeometryObject
+    {
+        public GeometryElement InstanceGeometry { get; set; }
+        public GeometryElement GetInstanceGeometry() => InstanceGeometry;
+    }
+
+    public class Face : GeometryObject
+    {
+        public Reference Reference { get; set; }
+    }
+
+    public class Curve : GeometryObject
+    {
+        public Reference Reference { get; set; }
+    }
+
+    public class FaceArray : List<Face> { }
+
+    public class Solid : GeometryObject
+    {
+        public FaceArray Faces { get; } = new FaceArray();
+    }
+
+    /// <summary>A reference to an element; a link reference also names the link instance it goes through.</summary>
+    public class Reference
+    {
+        public Reference(Element element) { ElementId = element.Id; }
+        public ElementId ElementId { get; private set; }
+        public ElementId LinkedElementId { get; private set; } = ElementId.InvalidElementId;
+
+        public Reference CreateLinkReference(RevitLinkInstance linkInstance) =>
+            new Reference(linkInstance) { LinkedElementId = ElementId };
+    }
+
+    public class RevitLinkInstance : Element
+    {
+        /// <summary>The linked document, or null when the link is not loaded.</summary>
+        public Document LinkDocument { get; set; }
+        public Document GetLinkDocument() => LinkDocument;
+    }
+
+    public class FilteredElementCollector : IEnumerable<Element>
+    {
+        private IEnumerable<Element> _items;
+        public FilteredElementCollector(Document document) { _items = document.Elements; }
+
+        public FilteredElementCollector OfClass(Type type)
+        {
+            _items = _items.Where(type.IsInstanceOfType);
+            return this;
+        }
+
+        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ProjectInfo : Element { }

@@ -149,10 +149,29 @@ namespace Autodesk.Revit.UI
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
+        public View ActiveView { get; set; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
+        /// <summary>The ids last shown (zoomed to) in the view.</summary>
+        public ICollection<ElementId> ShownElementIds { get; private set; } = new List<ElementId>();
+        public void ShowElements(ICollection<ElementId> elementIds) { ShownElementIds = elementIds; }
     }
 
     public class ExternalCommandData
     {
         public UIApplication Application { get; set; }
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    /// <summary>The current selection: either element ids of the document or references (e.g. into links).</summary>
+    public class Selection
+    {
+        private ICollection<ElementId> _ids = new List<ElementId>();
+        private IList<Reference> _references = new List<Reference>();
+        public ICollection<ElementId> GetElementIds() => _ids;
+        public IList<Reference> GetReferences() => _references;
+        public void SetElementIds(ICollection<ElementId> elementIds) { _ids = elementIds; _references = new List<Reference>(); }
+        public void SetReferences(IList<Reference> references) { _references = references; _ids = new List<ElementId>(); }
     }
 }
