@@ -35,6 +35,19 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        /// <summary>Opens a loaded family for editing: the stand-in hands back the family's own document.</summary>
+        public Document EditFamily(Family family) => family.FamilyDocument;
+
+        /// <summary>Writes the document's title and one line per element, so the file grows with the model.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options)
+        {
+            if (System.IO.File.Exists(filepath) && !options.OverwriteExistingFile)
+                throw new InvalidOperationException("File exists: " + filepath);
+            System.IO.File.WriteAllLines(filepath, new[] { Title }.Concat(Elements.Select(e => e.Id + "\t" + e.GetType().Name + "\t" + e.Name)));
+        }
+
+        public bool Close(bool saveModified) => true;
+
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
     }
@@ -53,7 +66,16 @@ namespace Autodesk.Revit.DB
     public class Options
     {
         public bool ComputeReferences { get; set; }
+        public bool IncludeNonVisibleObjects { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; }
         public View View { get; set; }
+    }
+
+    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+
+    public class Mesh : GeometryObject
+    {
+        public int NumTriangles { get; set; }
     }
 
     public class GeometryObject { }
@@ -67,13 +89,18 @@ namespace Autodesk.Revit.DB
 
     public class GeometryInstance : GeometryObject
     {
-        public GeometryElement InstanceGeometry { get; set; }
-        public GeometryElement GetInstanceGeometry() => InstanceGeometry;
+        /// <summary>The nested geometry; the stand-in applies no transform, so both views return it.</summary>
+        public GeometryElement Geometry { get; set; }
+        public GeometryElement GetInstanceGeometry() => Geometry;
+        public GeometryElement GetSymbolGeometry() => Geometry;
     }
 
     public class Face : GeometryObject
     {
         public Reference Reference { get; set; }
+        /// <summary>What Triangulate returns; code or tests set it.</summary>
+        public Mesh Triangulation { get; set; }
+        public Mesh Triangulate() => Triangulation;
     }
 
     public class Curve : GeometryObject
@@ -81,7 +108,10 @@ namespace Autodesk.Revit.DB
         public Reference Reference { get; set; }
     }
 
-    public class FaceArray : List<Face> { }
+    public class FaceArray : List<Face>
+    {
+        public int Size => Count;
+    }
 
     public class Solid : GeometryObject
     {
@@ -122,6 +152,20 @@ namespace Autodesk.Revit.DB
     }
 
     public class ProjectInfo : Element { }
+
+    public class SaveAsOptions
+    {
+        public bool OverwriteExistingFile { get; set; }
+    }
+
+    public class Family : Element
+    {
+        public bool IsEditable { get; set; } = true;
+        /// <summary>The family's own document, which EditFamily opens.</summary>
+        public Document FamilyDocument { get; set; }
+    }
+
+    public class FamilySymbol : Element { }
 
     public class ElementSet : List<Element> { }
     public class CategorySet : List<Category> { }
