@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
     public class ElementId : IEquatable<ElementId>
     {
         public ElementId(long value) { Value = value; }
+        public ElementId(BuiltInCategory category) : this((long)category) { }
         public long Value { get; }
         public static readonly ElementId InvalidElementId = new ElementId(-1);
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
@@ -25,6 +26,9 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; set; }
         public string PathName { get; set; } = "";
         public ProjectInfo ProjectInformation { get; set; }
+        public View ActiveView { get; set; }
+        /// <summary>True while a transaction is open; creating or deleting elements outside one throws, as in Revit.</summary>
+        public bool IsModifiable { get; internal set; }
         public IEnumerable<Element> Elements => _elements.Values;
 
         public T Add<T>(T element) where T : Element
@@ -48,6 +52,20 @@ namespace Autodesk.Revit.DB
 
         public bool Close(bool saveModified) => true;
 
+        public ICollection<ElementId> Delete(ElementId elementId)
+        {
+            RequireTransaction();
+            if (!_elements.Remove(elementId.Value))
+                throw new ArgumentException("The element does not exist in the document.");
+            return new List<ElementId> { elementId };
+        }
+
+        internal void RequireTransaction()
+        {
+            if (!IsModifiable)
+                throw new InvalidOperationException("Modification of the document is forbidden outside a transaction.");
+        }
+
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
     }
@@ -58,6 +76,9 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; }
         public virtual string Name { get; set; } = "";
         public string UniqueId { get; set; } = Guid.NewGuid().ToString();
+        public Category Category { get; set; }
+        /// <summary>The view that owns a view-specific element, else InvalidElementId.</summary>
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         /// <summary>What get_Geometry returns; code or tests set it.</summary>
         public GeometryElement Geometry { get; set; }
         public GeometryElement get_Geometry(Options options) => Geometry;
@@ -140,6 +161,13 @@ namespace Autodesk.Revit.DB
     {
         private IEnumerable<Element> _items;
         public FilteredElementCollector(Document document) { _items = document.Elements; }
+        public FilteredElementCollector(Document document, ElementId viewId) { _items = document.Elements.Where(e => e.OwnerViewId.Equals(viewId)); }
+
+        public FilteredElementCollector OfCategory(BuiltInCategory category)
+        {
+            _items = _items.Where(e => e.Category != null && e.Category.Id.Value == (long)category);
+            return this;
+        }
 
         public FilteredElementCollector OfClass(Type type)
         {
@@ -165,7 +193,66 @@ namespace Autodesk.Revit.DB
         public Document FamilyDocument { get; set; }
     }
 
-    public class FamilySymbol : Element { }
+    public class FamilySymbol : Element
+    {
+        public string FamilyName { get; set; } = "";
+    }
+
+    public class Transaction : IDisposable
+    {
+        private readonly Document _document;
+        public Transaction(Document document, string name) { _document = document; Name = name; }
+        public string Name { get; }
+
+        public void Start()
+        {
+            if (_document.IsModifiable)
+                throw new InvalidOperationException("A transaction is already open.");
+            _document.IsModifiable = true;
+        }
+
+        public void Commit() => _document.IsModifiable = false;
+        public void RollBack() => _document.IsModifiable = false;
+        public void Dispose() => _document.IsModifiable = false;
+    }
+
+    public class XYZ
+    {
+        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+    }
+
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, Internal }
+
+    /// <summary>A view placed on a sheet.</summary>
+    public class Viewport : Element
+    {
+        public ElementId SheetId { get; private set; }
+        public ElementId ViewId { get; private set; }
+        public XYZ Center { get; private set; }
+
+        /// <summary>A view goes on one sheet at most (schedules and legends aside).</summary>
+        public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId) =>
+            document.GetElement(viewSheetId) is ViewSheet && document.GetElement(viewId) is View view && !(view is ViewSheet)
+            && !new FilteredElementCollector(document).OfClass(typeof(Viewport)).Cast<Viewport>().Any(vp => vp.ViewId.Equals(viewId));
+
+        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
+        {
+            document.RequireTransaction();
+            if (!CanAddViewToSheet(document, viewSheetId, viewId))
+                throw new ArgumentException("The view cannot be added to the sheet.");
+            return document.Add(new Viewport { SheetId = viewSheetId, ViewId = viewId, Center = point, OwnerViewId = viewSheetId });
+        }
+    }
+
+    public class ScheduleSheetInstance : Element
+    {
+        public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public class ViewSchedule : View { }
 
     public class ElementSet : List<Element> { }
     public class CategorySet : List<Category> { }
@@ -176,10 +263,44 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
     }
 
-    public class View : Element { }
+    public class View : Element
+    {
+        public ViewType ViewType { get; set; } = ViewType.FloorPlan;
+        public bool IsTemplate { get; set; }
+    }
 
     public class ViewSheet : View
     {
-        public string SheetNumber { get; set; } = "";
+        private string _sheetNumber = "";
+        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+        public bool IsPlaceholder { get; set; }
+
+        /// <summary>Unique among the document's sheets: taking a number another sheet holds throws, as in Revit.</summary>
+        public string SheetNumber
+        {
+            get => _sheetNumber;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<ViewSheet>().Any(s => s != this && s.SheetNumber == value))
+                    throw new ArgumentException("Sheet number \"" + value + "\" is already in use.");
+                _sheetNumber = value;
+            }
+        }
+
+        /// <summary>Creates a sheet with the next free numeric sheet number.</summary>
+        public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
+        {
+            document.RequireTransaction();
+            var number = 1;
+            while (document.Elements.OfType<ViewSheet>().Any(s => s.SheetNumber == number.ToString()))
+                number++;
+            var sheet = document.Add(new ViewSheet());
+            sheet.SheetNumber = number.ToString();
+            return sheet;
+        }
+
+        public ISet<ElementId> GetAllPlacedViews() =>
+            new HashSet<ElementId>(new FilteredElementCollector(Document).OfClass(typeof(Viewport)).Cast<Viewport>()
+                .Where(vp => vp.SheetId.Equals(Id)).Select(vp => vp.ViewId));
     }
 }
