@@ -14,6 +14,8 @@ namespace Autodesk.Revit.DB
         public static readonly ElementId InvalidElementId = new ElementId(-1);
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
+        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value.ToString();
     }
@@ -79,6 +81,17 @@ namespace Autodesk.Revit.DB
         public Category Category { get; set; }
         /// <summary>The view that owns a view-specific element, else InvalidElementId.</summary>
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public bool ViewSpecific => !OwnerViewId.Equals(ElementId.InvalidElementId);
+
+        /// <summary>A copy with no id or document yet, for Document.Add.</summary>
+        internal Element CloneUnplaced()
+        {
+            var copy = (Element)MemberwiseClone();
+            copy.Document = null;
+            copy.Id = null;
+            copy.UniqueId = Guid.NewGuid().ToString();
+            return copy;
+        }
         /// <summary>What get_Geometry returns; code or tests set it.</summary>
         public GeometryElement Geometry { get; set; }
         public GeometryElement get_Geometry(Options options) => Geometry;
@@ -163,6 +176,14 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector(Document document) { _items = document.Elements; }
         public FilteredElementCollector(Document document, ElementId viewId) { _items = document.Elements.Where(e => e.OwnerViewId.Equals(viewId)); }
 
+        public FilteredElementCollector WhereElementIsNotElementType()
+        {
+            _items = _items.Where(e => !(e is ElementType));
+            return this;
+        }
+
+        public IList<Element> ToElements() => _items.ToList();
+
         public FilteredElementCollector OfCategory(BuiltInCategory category)
         {
             _items = _items.Where(e => e.Category != null && e.Category.Id.Value == (long)category);
@@ -193,7 +214,93 @@ namespace Autodesk.Revit.DB
         public Document FamilyDocument { get; set; }
     }
 
-    public class FamilySymbol : Element
+    public class ElementType : Element { }
+
+    public enum ViewFamily { Invalid, FloorPlan, CeilingPlan, Elevation, Section, ThreeDimensional, Drafting, Sheet, Schedule, Legend }
+
+    public class ViewFamilyType : ElementType
+    {
+        public ViewFamily ViewFamily { get; set; }
+    }
+
+    public class ViewDrafting : View
+    {
+        public ViewDrafting() { ViewType = ViewType.DraftingView; }
+
+        public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId)
+        {
+            document.RequireTransaction();
+            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.Drafting)
+                throw new ArgumentException("viewFamilyTypeId is not a drafting view family type.");
+            return document.Add(new ViewDrafting { Name = "Drafting View " + document.Elements.OfType<ViewDrafting>().Count() });
+        }
+    }
+
+    public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
+
+    public enum DuplicateTypeAction { Abort, UseDestinationTypes }
+
+    public class DuplicateTypeNamesHandlerArgs { }
+
+    public interface IDuplicateTypeNamesHandler
+    {
+        DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
+    }
+
+    public class CopyPasteOptions
+    {
+        internal IDuplicateTypeNamesHandler Handler { get; private set; }
+        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) { Handler = handler; }
+    }
+
+    public class Transform
+    {
+        public static Transform Identity { get; } = new Transform();
+    }
+
+    public static class ElementTransformUtils
+    {
+        /// <summary>Copies view-specific elements from one view into another (of the same document).</summary>
+        public static ICollection<ElementId> CopyElements(View sourceView, ICollection<ElementId> elementsToCopy, View destinationView, Transform additionalTransform, CopyPasteOptions options)
+        {
+            var doc = destinationView.Document;
+            doc.RequireTransaction();
+            var copies = new List<ElementId>();
+            foreach (var id in elementsToCopy)
+            {
+                var source = sourceView.Document.GetElement(id) ?? throw new ArgumentException("Element " + id + " does not exist.");
+                var copy = source.CloneUnplaced();
+                copy.OwnerViewId = destinationView.Id;
+                copies.Add(doc.Add(copy).Id);
+            }
+            return copies;
+        }
+
+        /// <summary>Copies elements between documents; a type whose name the destination already holds asks the handler (default: abort).</summary>
+        public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementIds, Document destinationDocument, Transform transform, CopyPasteOptions options)
+        {
+            destinationDocument.RequireTransaction();
+            var copies = new List<ElementId>();
+            foreach (var id in elementIds)
+            {
+                var source = sourceDocument.GetElement(id) ?? throw new ArgumentException("Element " + id + " does not exist.");
+                var existing = source is ElementType
+                    ? destinationDocument.Elements.FirstOrDefault(e => e.GetType() == source.GetType() && e.Name == source.Name)
+                    : null;
+                if (existing != null)
+                {
+                    if ((options?.Handler?.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs()) ?? DuplicateTypeAction.Abort) == DuplicateTypeAction.Abort)
+                        throw new OperationCanceledException("Duplicate type names: " + source.Name);
+                    copies.Add(existing.Id);
+                    continue;
+                }
+                copies.Add(destinationDocument.Add(source.CloneUnplaced()).Id);
+            }
+            return copies;
+        }
+    }
+
+    public class FamilySymbol : ElementType
     {
         public string FamilyName { get; set; } = "";
     }
@@ -255,6 +362,7 @@ namespace Autodesk.Revit.DB
     public class ViewSchedule : View { }
 
     public class ElementSet : List<Element> { }
+    public class DocumentSet : List<Document> { }
     public class CategorySet : List<Category> { }
 
     public class Category
@@ -267,6 +375,28 @@ namespace Autodesk.Revit.DB
     {
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
+
+        /// <summary>Templates and sheets are not duplicated; only plans, sections and elevations take dependents.</summary>
+        public bool CanViewBeDuplicated(ViewDuplicateOption option) =>
+            !IsTemplate && !(this is ViewSheet)
+            && (option != ViewDuplicateOption.AsDependent || ViewType is ViewType.FloorPlan or ViewType.CeilingPlan or ViewType.AreaPlan or ViewType.Section or ViewType.Elevation);
+
+        /// <summary>Adds "Name Copy n"; with detailing, the view's own elements are copied into it too.</summary>
+        public ElementId Duplicate(ViewDuplicateOption option)
+        {
+            Document.RequireTransaction();
+            if (!CanViewBeDuplicated(option))
+                throw new InvalidOperationException("The view cannot be duplicated with this option.");
+            var copy = (View)CloneUnplaced();
+            var n = 1;
+            while (Document.Elements.OfType<View>().Any(v => v.Name == Name + " Copy " + n))
+                n++;
+            copy.Name = Name + " Copy " + n;
+            Document.Add(copy);
+            if (option == ViewDuplicateOption.WithDetailing)
+                ElementTransformUtils.CopyElements(this, Document.Elements.Where(e => e.OwnerViewId.Equals(Id)).Select(e => e.Id).ToList(), copy, Transform.Identity, new CopyPasteOptions());
+            return copy.Id;
+        }
     }
 
     public class ViewSheet : View

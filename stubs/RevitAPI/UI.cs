@@ -12,7 +12,11 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs> ApplicationInitialized;
     }
 
-    public class Application : ControlledApplication { }
+    public class Application : ControlledApplication
+    {
+        /// <summary>The open documents; code or tests add them.</summary>
+        public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
+    }
 }
 
 namespace Autodesk.Revit.DB.Events
