@@ -354,6 +354,41 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public class Revision : Element
+    {
+        public int SequenceNumber { get; set; }
+        public string RevisionNumber { get; set; } = "";
+        public string RevisionDate { get; set; } = "";
+        public string Description { get; set; } = "";
+        public string IssuedBy { get; set; } = "";
+        public string IssuedTo { get; set; } = "";
+        public bool Issued { get; set; }
+    }
+
+    public class RevisionCloud : Element
+    {
+        public ElementId RevisionId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    /// <summary>An imported or linked CAD file placed in the model or in one view.</summary>
+    public class ImportInstance : Element
+    {
+        public bool IsLinked { get; set; }
+    }
+
+    public enum FillPatternTarget { Drafting, Model }
+
+    public class FillPattern
+    {
+        public FillPatternTarget Target { get; set; }
+    }
+
+    public class FillPatternElement : Element
+    {
+        public FillPattern FillPattern { get; set; } = new FillPattern();
+        public FillPattern GetFillPattern() => FillPattern;
+    }
+
     public class ScheduleSheetInstance : Element
     {
         public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
