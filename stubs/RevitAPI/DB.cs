@@ -394,7 +394,33 @@ namespace Autodesk.Revit.DB
         public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
     }
 
-    public class ViewSchedule : View { }
+    public enum SectionType { None = -1, Header, Body, Summary, Footer }
+
+    /// <summary>A schedule whose cell text, per section and row, code or tests fill.</summary>
+    public class ViewSchedule : View
+    {
+        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public Dictionary<SectionType, List<string[]>> Cells { get; } = new Dictionary<SectionType, List<string[]>>();
+        public TableData GetTableData() => new TableData(this);
+        public string GetCellText(SectionType sectionType, int row, int column) => Cells[sectionType][row][column];
+    }
+
+    public class TableData
+    {
+        private readonly ViewSchedule _schedule;
+        internal TableData(ViewSchedule schedule) { _schedule = schedule; }
+
+        public TableSectionData GetSectionData(SectionType sectionType) =>
+            _schedule.Cells.TryGetValue(sectionType, out var rows)
+                ? new TableSectionData { NumberOfRows = rows.Count, NumberOfColumns = rows.Count == 0 ? 0 : rows.Max(r => r.Length) }
+                : null;
+    }
+
+    public class TableSectionData
+    {
+        public int NumberOfRows { get; internal set; }
+        public int NumberOfColumns { get; internal set; }
+    }
 
     public class ElementSet : List<Element> { }
     public class DocumentSet : List<Document> { }
