@@ -76,9 +76,4 @@ namespace Autodesk.Revit.DB
         OST_Walls = -2000069,
         OST_Windows = -2000070
     }
-
-    public abstract class Definition
-    {
-        public string Name { get; set; } = "";
-    }
 }

@@ -29,6 +29,10 @@ namespace Autodesk.Revit.DB
         public string PathName { get; set; } = "";
         public ProjectInfo ProjectInformation { get; set; }
         public View ActiveView { get; set; }
+        public Settings Settings { get; } = new Settings();
+        private BindingMap _bindings;
+        public BindingMap ParameterBindings => _bindings ??= new BindingMap(this);
+        public void Regenerate() { }
         /// <summary>True while a transaction is open; creating or deleting elements outside one throws, as in Revit.</summary>
         public bool IsModifiable { get; internal set; }
         public IEnumerable<Element> Elements => _elements.Values;
@@ -72,13 +76,15 @@ namespace Autodesk.Revit.DB
             id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
     }
 
-    public class Element
+    public partial class Element
     {
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; }
         public virtual string Name { get; set; } = "";
         public string UniqueId { get; set; } = Guid.NewGuid().ToString();
         public Category Category { get; set; }
+        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId GetTypeId() => TypeId;
         /// <summary>The view that owns a view-specific element, else InvalidElementId.</summary>
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => !OwnerViewId.Equals(ElementId.InvalidElementId);
@@ -214,7 +220,89 @@ namespace Autodesk.Revit.DB
         public Document FamilyDocument { get; set; }
     }
 
-    public class ElementType : Element { }
+    public class ElementType : Element
+    {
+        /// <summary>Adds a copy of this type under a new name.</summary>
+        public ElementType Duplicate(string name)
+        {
+            Document.RequireTransaction();
+            if (Document.Elements.Any(e => e.GetType() == GetType() && e.Name == name))
+                throw new ArgumentException("The name is already in use: " + name);
+            var copy = (ElementType)CloneUnplaced();
+            copy.Name = name;
+            return Document.Add(copy);
+        }
+    }
+
+    public class TextNoteType : ElementType { }
+
+    public class TextNote : Element
+    {
+        public string Text { get; set; } = "";
+        public XYZ Coord { get; private set; }
+
+        public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
+        {
+            document.RequireTransaction();
+            if (!(document.GetElement(typeId) is TextNoteType))
+                throw new ArgumentException("typeId is not a text note type.");
+            return document.Add(new TextNote { Text = text, Coord = position, OwnerViewId = viewId, TypeId = typeId });
+        }
+    }
+
+    public class Color
+    {
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
+        public byte Red { get; }
+        public byte Green { get; }
+        public byte Blue { get; }
+    }
+
+    public class FilledRegionType : ElementType
+    {
+        public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color ForegroundPatternColor { get; set; }
+        public bool IsMasking { get; set; }
+    }
+
+    public class Line : Curve
+    {
+        public XYZ Start { get; private set; }
+        public XYZ End { get; private set; }
+        public static Line CreateBound(XYZ endpoint1, XYZ endpoint2) => new Line { Start = endpoint1, End = endpoint2 };
+    }
+
+    public class CurveLoop : List<Curve>
+    {
+        public void Append(Curve curve) => Add(curve);
+    }
+
+    public class FilledRegion : Element
+    {
+        public IList<CurveLoop> Boundaries { get; private set; }
+
+        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
+        {
+            document.RequireTransaction();
+            if (!(document.GetElement(typeId) is FilledRegionType))
+                throw new ArgumentException("typeId is not a filled region type.");
+            return document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, Boundaries = boundaries });
+        }
+    }
+
+    public class UV
+    {
+        public UV(double u, double v) { U = u; V = v; }
+        public double U { get; }
+        public double V { get; }
+    }
+
+    public class BoundingBoxUV
+    {
+        public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
+        public UV Min { get; }
+        public UV Max { get; }
+    }
 
     public enum ViewFamily { Invalid, FloorPlan, CeilingPlan, Elevation, Section, ThreeDimensional, Drafting, Sheet, Schedule, Legend }
 
@@ -305,22 +393,51 @@ namespace Autodesk.Revit.DB
         public string FamilyName { get; set; } = "";
     }
 
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
+
     public class Transaction : IDisposable
     {
         private readonly Document _document;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
         public Transaction(Document document, string name) { _document = document; Name = name; }
         public string Name { get; }
+        public TransactionStatus GetStatus() => _status;
 
-        public void Start()
+        public TransactionStatus Start()
         {
             if (_document.IsModifiable)
                 throw new InvalidOperationException("A transaction is already open.");
             _document.IsModifiable = true;
+            return _status = TransactionStatus.Started;
         }
 
-        public void Commit() => _document.IsModifiable = false;
-        public void RollBack() => _document.IsModifiable = false;
-        public void Dispose() => _document.IsModifiable = false;
+        public TransactionStatus Commit() => End(TransactionStatus.Committed);
+        public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
+
+        public void Dispose()
+        {
+            if (_status == TransactionStatus.Started)
+                End(TransactionStatus.RolledBack);
+        }
+
+        private TransactionStatus End(TransactionStatus status)
+        {
+            _document.IsModifiable = false;
+            return _status = status;
+        }
+    }
+
+    /// <summary>Groups transactions into one undo entry; the stand-in keeps no undo history.</summary>
+    public class TransactionGroup : IDisposable
+    {
+        public TransactionGroup(Document document, string name) { Name = name; }
+        public string Name { get; }
+        public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
+        public TransactionStatus GetStatus() => Status;
+        public TransactionStatus Start() => Status = TransactionStatus.Started;
+        public TransactionStatus Assimilate() => Status = TransactionStatus.Committed;
+        public TransactionStatus RollBack() => Status = TransactionStatus.RolledBack;
+        public void Dispose() { }
     }
 
     public class XYZ
@@ -381,6 +498,7 @@ namespace Autodesk.Revit.DB
     public class FillPattern
     {
         public FillPatternTarget Target { get; set; }
+        public bool IsSolidFill { get; set; }
     }
 
     public class FillPatternElement : Element
@@ -424,12 +542,31 @@ namespace Autodesk.Revit.DB
 
     public class ElementSet : List<Element> { }
     public class DocumentSet : List<Document> { }
-    public class CategorySet : List<Category> { }
+    public class CategorySet : List<Category>
+    {
+        public bool IsEmpty => Count == 0;
+        public int Size => Count;
+        public bool Insert(Category category)
+        {
+            if (Contains(category))
+                return false;
+            Add(category);
+            return true;
+        }
+    }
 
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+
+    /// <summary>Categories are equal when their ids are.</summary>
     public class Category
     {
         public string Name { get; set; } = "";
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
+        public Category Parent { get; set; }
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        public bool AllowsBoundParameters { get; set; } = true;
+        public override bool Equals(object obj) => obj is Category other && other.Id == Id;
+        public override int GetHashCode() => Id.GetHashCode();
     }
 
     public class View : Element
@@ -465,6 +602,8 @@ namespace Autodesk.Revit.DB
         private string _sheetNumber = "";
         public ViewSheet() { ViewType = ViewType.DrawingSheet; }
         public bool IsPlaceholder { get; set; }
+        /// <summary>The sheet's extent in sheet coordinates (feet); an A1 sheet by default.</summary>
+        public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV(0, 0, 2.7559, 1.9488);
 
         /// <summary>Unique among the document's sheets: taking a number another sheet holds throws, as in Revit.</summary>
         public string SheetNumber

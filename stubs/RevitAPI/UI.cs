@@ -16,6 +16,24 @@ namespace Autodesk.Revit.ApplicationServices
     {
         /// <summary>The open documents; code or tests add them.</summary>
         public Autodesk.Revit.DB.DocumentSet Documents { get; } = new Autodesk.Revit.DB.DocumentSet();
+        public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+        public string SharedParametersFilename { get; set; } = "";
+        public string Username { get; set; } = Environment.UserName;
+
+        /// <summary>Null when no shared parameter file is set or it does not exist, as in Revit.</summary>
+        public Autodesk.Revit.DB.DefinitionFile OpenSharedParameterFile() =>
+            System.IO.File.Exists(SharedParametersFilename) ? new Autodesk.Revit.DB.DefinitionFile(SharedParametersFilename) : null;
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    public class Application
+    {
+        public Autodesk.Revit.DB.InstanceBinding NewInstanceBinding(Autodesk.Revit.DB.CategorySet categorySet) =>
+            new Autodesk.Revit.DB.InstanceBinding { Categories = categorySet };
+        public Autodesk.Revit.DB.TypeBinding NewTypeBinding(Autodesk.Revit.DB.CategorySet categorySet) =>
+            new Autodesk.Revit.DB.TypeBinding { Categories = categorySet };
     }
 }
 

@@ -63,7 +63,11 @@ class Handler(BaseHTTPRequestHandler):
                 include_core = q.get("include_core") == "1"
                 catalog = [p for p in catalog if str(p.get("discipline_id")) == q.get("discipline_id")
                            or (include_core and p.get("is_core"))]
-            return self.reply(200, {"ok": True, "data": catalog})
+            # The installer reads the same catalogue as "parameters", one binding entry per key.
+            bindings = [{"param_key": p["name"], "storage_type": p["data_type"], "is_instance": p["is_instance"],
+                         "revit_group": p["group"].replace("PG_", "").lower(), "applies_to": ",".join(p["categories"])}
+                        for p in catalog]
+            return self.reply(200, {"ok": True, "data": catalog, "parameters": bindings})
 
         user = self.session_user()
         if url.path == "/api/rum_admin_api.php":

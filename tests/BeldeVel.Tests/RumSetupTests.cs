@@ -1,0 +1,88 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using BeldeVel.Services;
+using Xunit;
+
+namespace BeldeVel.Tests
+{
+    /// <summary>Parameter import and Start with RÜM on stand-in documents, with the catalogue from the RUM stand-in.</summary>
+    [Collection("environment")]
+    public class RumSetupTests : IClassFixture<RumServerFixture>, IDisposable
+    {
+        private readonly string _config = Path.Combine(Path.GetTempPath(), "rum-cfg-" + Guid.NewGuid().ToString("N"));
+        private readonly string _previousConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+        public RumSetupTests(RumServerFixture server)
+        {
+            Environment.SetEnvironmentVariable("RUM_API_BASE_URL", server.BaseUrl);
+            // On Linux ApplicationData (catalogue cache, shared parameter file) follows XDG_CONFIG_HOME.
+            // It must exist: GetFolderPath gives "" for a missing folder.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(_config).FullName);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("RUM_API_BASE_URL", null);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousConfig);
+            if (Directory.Exists(_config))
+                Directory.Delete(_config, true);
+        }
+
+        private static UIApplication OpenProject(out Document doc)
+        {
+            doc = new Document();
+            doc.ProjectInformation = doc.Add(new ProjectInfo());
+            doc.Add(new TextNoteType { Name = "2.5mm Arial" });
+            doc.Add(new FilledRegionType { Name = "Sólido" });
+            doc.Add(new FillPatternElement { Name = "<Relleno sólido>", FillPattern = new FillPattern { IsSolidFill = true } });
+            return new UIApplication(new Application()) { ActiveUIDocument = new UIDocument(doc) };
+        }
+
+        private static Element AddElement(Document doc, BuiltInCategory category) =>
+            doc.Add(new Element { Category = doc.Settings.Categories.get_Item(category) });
+
+        [Fact]
+        public void Import_binds_the_catalogue_by_discipline_and_a_second_import_changes_nothing()
+        {
+            var uiapp = OpenProject(out var doc);
+            var wall = AddElement(doc, BuiltInCategory.OST_Walls);
+            var terminal = AddElement(doc, BuiltInCategory.OST_DuctTerminal);
+
+            Assert.True(RumSetupWorkflow.EnsureRumParametersImported(uiapp, forceRefreshCatalog: true));
+
+            Assert.Equal(StorageType.String, wall.LookupParameter("RUM_Code")?.StorageType);
+            Assert.Equal(StorageType.Double, terminal.LookupParameter("RUM_HVAC_AirFlow")?.StorageType);
+            Assert.Null(wall.LookupParameter("RUM_HVAC_AirFlow"));
+            Assert.Null(AddElement(doc, BuiltInCategory.OST_Doors).LookupParameter("RUM_FireRating"));
+            Assert.NotNull(doc.Add(new ElementType { Category = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Doors) }).LookupParameter("RUM_FireRating"));
+
+            var sharedFile = Path.Combine(_config, "RUM", "RUM_SharedParams.txt");
+            var before = (File.ReadAllText(sharedFile), doc.ParameterBindings.Size);
+            var log = new List<string>();
+            Assert.True(RumSetupWorkflow.EnsureRumParametersImported(uiapp, log.Add));
+            Assert.Equal(before, (File.ReadAllText(sharedFile), doc.ParameterBindings.Size));
+            Assert.Contains("Parámetros RÜM ya sincronizados.", log);
+        }
+
+        [Fact]
+        public void Start_with_rum_binds_the_rum_parameters_and_creates_the_onboarding_sheet_once()
+        {
+            var uiapp = OpenProject(out var doc);
+            var log = new List<string>();
+
+            var result = RumSetupWorkflow.StartWithRum(uiapp, log.Add);
+
+            Assert.True(result.ParametersImported && result.RumLevelBindingEnsured && result.RumPublishBindingEnsured && result.RumLevelInitialized, string.Join("\n", log));
+            Assert.Equal(("00.000", "RÜM"), (result.OnboardingSheet.SheetNumber, result.OnboardingSheet.Name));
+            Assert.Equal(RumSetupWorkflow.DefaultRumLevel, doc.ProjectInformation.LookupParameter(RumSetupWorkflow.RumLevelParamKey).AsString());
+            Assert.Contains("Validación RÜM: configuración correcta.", log);
+            Assert.Single(doc.Elements.OfType<TextNote>(), n => n.OwnerViewId == result.OnboardingSheet.Id);
+            Assert.Single(doc.Elements.OfType<FilledRegion>());
+
+            RumSetupWorkflow.StartWithRum(uiapp);
+            Assert.Single(doc.Elements.OfType<ViewSheet>());
+            Assert.Single(doc.Elements.OfType<TextNote>());
+        }
+    }
+}
