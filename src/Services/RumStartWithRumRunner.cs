@@ -88,8 +88,8 @@ namespace BeldeVel.Services
 
         /// <summary>
         /// Runs the checks, applies automatic fixes once if any issue allows it, and checks again;
-        /// only issues still critical after that second run block onboarding, and global parameters
-        /// are persisted during the fixes.
+        /// only issues still critical after that second run block onboarding, and an unsaved project
+        /// may be offered a save during the fixes.
         /// </summary>
         private static bool RunAutomaticPreflight(UIApplication uiapp, ImportParametersWindow? progressWindow)
         {
@@ -97,7 +97,7 @@ namespace BeldeVel.Services
             var issues = RumPreflightService.Run(uiapp.ActiveUIDocument?.Document);
             if (issues.Any(i => i.CanAutoFix))
             {
-                RumPreflightService.ApplyAutoFixes(uiapp, issues, persistGlobalParameters: true);
+                RumPreflightService.ApplyAutoFixes(uiapp, issues, allowUserPrompt: true);
                 issues = RumPreflightService.Run(uiapp.ActiveUIDocument?.Document);
             }
 

@@ -59,6 +59,7 @@ namespace Autodesk.Revit.DB
     {
         public string Name { get; protected set; }
         public ForgeTypeId Spec { get; protected set; }
+        public ForgeTypeId GetDataType() => Spec;
         public StorageType StorageType =>
             Spec == SpecTypeId.Number ? StorageType.Double
             : Spec == SpecTypeId.Int.Integer || Spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer

@@ -1,6 +1,7 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using BeldeVel.Models;
 using BeldeVel.Services;
 using Xunit;
 
@@ -83,6 +84,26 @@ namespace BeldeVel.Tests
             RumSetupWorkflow.StartWithRum(uiapp);
             Assert.Single(doc.Elements.OfType<ViewSheet>());
             Assert.Single(doc.Elements.OfType<TextNote>());
+        }
+
+        [Fact]
+        public void Wizard_choice_is_applied_to_the_session_project_information_and_welcome_text()
+        {
+            var uiapp = OpenProject(out var doc);
+            var project = new RumProjectInfo { ProjectId = "101", ProjectCode = "P-101", ProjectName = "Torre Norte" };
+            try
+            {
+                RumSetupApplier.Apply(uiapp, new RumUserInfo { UserId = "7", DisplayName = "Ana Ruiz" }, project, null);
+
+                Assert.Equal(("7", "101"), (RumSessionContext.CurrentUser.UserId, RumSessionContext.CurrentProject.ProjectId));
+                var info = RumProjectSetupService.ReadProjectInfo(doc, uiapp);
+                Assert.Equal(("Torre Norte", "P-101"), (info.ProjectName, info.ProjectNumber));
+                Assert.Contains("Torre Norte", Assert.Single(doc.Elements.OfType<TextNote>()).Text);
+            }
+            finally
+            {
+                RumSessionContext.Clear();
+            }
         }
     }
 }
