@@ -60,6 +60,9 @@ namespace Autodesk.Revit.DB
         public string Name { get; protected set; }
         public ForgeTypeId Spec { get; protected set; }
         public ForgeTypeId GetDataType() => Spec;
+        /// <summary>The group the document's binding put it in (Identity Data when unbound).</summary>
+        public ForgeTypeId GetGroupTypeId() => Group ?? GroupTypeId.IdentityData;
+        internal ForgeTypeId Group { get; set; }
         public StorageType StorageType =>
             Spec == SpecTypeId.Number ? StorageType.Double
             : Spec == SpecTypeId.Int.Integer || Spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
@@ -75,6 +78,7 @@ namespace Autodesk.Revit.DB
     /// <summary>The definition of a built-in parameter.</summary>
     public class InternalDefinition : Definition
     {
+        public ElementId Id { get; } = ElementId.InvalidElementId;
         internal InternalDefinition(string name, StorageType storage)
         {
             Name = name;
@@ -167,9 +171,31 @@ namespace Autodesk.Revit.DB
         public CategorySet Categories { get; set; } = new CategorySet();
     }
 
-    public class InstanceBinding : ElementBinding { }
+    public class InstanceBinding : ElementBinding
+    {
+        public InstanceBinding() { }
+        public InstanceBinding(CategorySet categories) { Categories = categories; }
+    }
 
-    public class TypeBinding : ElementBinding { }
+    public class TypeBinding : ElementBinding
+    {
+        public TypeBinding() { }
+        public TypeBinding(CategorySet categories) { Categories = categories; }
+    }
+
+    /// <summary>A shared parameter's element in a project.</summary>
+    public class SharedParameterElement : Element { }
+
+    /// <summary>Display names of groups and specs.</summary>
+    public static class LabelUtils
+    {
+        public static string GetLabelForGroup(ForgeTypeId groupTypeId) =>
+            groupTypeId == null ? "" : char.ToUpperInvariant(groupTypeId.TypeId[6]) + groupTypeId.TypeId.Substring(7);
+
+        public static string GetLabelForSpec(ForgeTypeId specTypeId) =>
+            specTypeId == SpecTypeId.Number ? "Number" : specTypeId == SpecTypeId.Int.Integer ? "Integer"
+            : specTypeId == SpecTypeId.Boolean.YesNo ? "Yes/No" : "Text";
+    }
 
     /// <summary>The document's bindings of parameter definitions to categories.</summary>
     public class BindingMap
@@ -187,6 +213,7 @@ namespace Autodesk.Revit.DB
             _document.RequireTransaction();
             if (Contains(key))
                 return false;
+            key.Group = parameterGroup;
             Entries.Add((key, item, parameterGroup));
             return true;
         }
@@ -198,8 +225,16 @@ namespace Autodesk.Revit.DB
             if (index < 0)
                 return false;
             Entries[index] = (Entries[index].Definition, item, parameterGroup);
+            key.Group = parameterGroup;
             return true;
         }
+
+        /// <summary>Replaces the binding and keeps the definition's group.</summary>
+        public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, key.GetGroupTypeId());
+
+        public Binding get_Item(Definition key) => Entries.FirstOrDefault(e => e.Definition.Name == key.Name).Binding;
+
+        public bool Remove(Definition key) => Erase(key) > 0;
 
         /// <summary>Returns how many bindings were removed.</summary>
         public int Erase(Definition key)
@@ -291,6 +326,8 @@ namespace Autodesk.Revit.DB
                 or BuiltInParameter.PROJECT_NAME or BuiltInParameter.PROJECT_NUMBER or BuiltInParameter.PROJECT_STATUS => StorageType.String,
             _ => StorageType.Double
         };
+
+        public Parameter get_Parameter(Definition definition) => LookupParameter(definition.Name);
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
         {

@@ -155,7 +155,13 @@ namespace Autodesk.Revit.UI
             Console.WriteLine("[" + title + "] " + mainInstruction);
             return TaskDialogResult.Close;
         }
+
+        /// <summary>No one answers on this machine: the dialog closes without a choice.</summary>
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) => Show(title, mainInstruction);
     }
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
     public enum TaskDialogResult { None, Ok, Cancel, Yes, No, Close }
 

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BeldeVel.Models;
 using BeldeVel.Services;
+using RUM.Services;
 using Xunit;
 
 namespace BeldeVel.Tests
@@ -64,6 +65,33 @@ namespace BeldeVel.Tests
             Assert.True(RumSetupWorkflow.EnsureRumParametersImported(uiapp, log.Add));
             Assert.Equal(before, (File.ReadAllText(sharedFile), doc.ParameterBindings.Size));
             Assert.Contains("Parámetros RÜM ya sincronizados.", log);
+        }
+
+        [Fact]
+        public void Inventory_lists_bound_parameters_and_rebinding_and_removal_change_the_bindings()
+        {
+            var uiapp = OpenProject(out var doc);
+            var wall = AddElement(doc, BuiltInCategory.OST_Walls);
+            Assert.True(RumSetupWorkflow.EnsureRumParametersImported(uiapp, forceRefreshCatalog: true));
+
+            var rows = new ProjectParameterService(uiapp).GetProjectParametersInventory();
+            var code = rows.Single(r => r.Name == "RUM_Code");
+            Assert.Equal(("IdentityData", "Text", "Instance", true, "Doors, Walls"), (code.Group, code.DataType, code.BindingKind, code.IsShared, code.Categories));
+            Assert.Equal(wall.Id, Assert.Single(ProjectParameterUtils.FindElementsWithParameter(doc, code.Definition, 10)));
+
+            var windows = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Windows);
+            using (var t = new Transaction(doc, "rebind"))
+            {
+                t.Start();
+                ProjectParameterUtils.RebindCategories(doc, code.Definition, new[] { windows }, replace: false);
+                ProjectParameterUtils.RebindCategories(doc, rows.Single(r => r.Name == "RUM_FireRating").Definition, new[] { windows }, replace: true);
+                Assert.True(ProjectParameterUtils.RemoveBinding(doc, rows.Single(r => r.Name == "RUM_HVAC_AirFlow").Definition));
+                t.Commit();
+            }
+
+            rows = new ProjectParameterService(uiapp).GetProjectParametersInventory();
+            Assert.Equal(new[] { ("RUM_Code", "Doors, Walls, Windows", "Instance"), ("RUM_FireRating", "Windows", "Type") },
+                rows.Select(r => (r.Name, r.Categories, r.BindingKind)));
         }
 
         [Fact]
