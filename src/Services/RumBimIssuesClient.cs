@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -125,20 +124,10 @@ namespace BeldeVel.Services
             if (string.IsNullOrWhiteSpace(url))
                 return (null, "SERVER");
 
-            var bearer = _authStore.GetToken();
-            var cookie = _authStore.GetSessionCookieHeader();
-            var hasBearer = !string.IsNullOrWhiteSpace(bearer);
-            var hasCookie = !string.IsNullOrWhiteSpace(cookie);
-            if (!hasBearer && !hasCookie)
-                return (null, "AUTH_REQUIRED");
-
             using (var request = new HttpRequestMessage(method, url + (url.Contains("?") ? "&" : "?") + "mode=" + mode + query))
             {
-                if (hasBearer)
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
-                if (hasCookie)
-                    request.Headers.TryAddWithoutValidation("Cookie", cookie);
-                request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                if (!RumSessionHeaders.TryAdd(request, _authStore))
+                    return (null, "AUTH_REQUIRED");
                 if (body != null)
                     request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
 

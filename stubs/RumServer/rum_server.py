@@ -2,16 +2,27 @@
 """Stand-in for the RUM platform: a small local HTTP server answering the routes the add-in
 calls, from the users, projects and parameter catalogue in seed.json beside it.
 
-    python3 stubs/RumServer/rum_server.py PORT
+    python3 stubs/RumServer/rum_server.py PORT [STORE_FOLDER]
 then point the add-in at it with RUM_API_BASE_URL=http://127.0.0.1:PORT
+Uploaded files (Dropbox sheets, CDE documents) are kept under STORE_FOLDER (a new temp folder by default).
 """
-import json, os, secrets, sys
+import email.parser, email.policy, gzip, json, os, secrets, sys, tempfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs
 
 SEED = json.load(open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "seed.json"), encoding="utf-8"))
 SESSIONS = {}  # token -> user email
 ISSUES = {}  # project id -> {issue id -> issue}
+DOCUMENTS = {}  # project id -> list of uploaded CDE document versions
+STORE = sys.argv[2] if len(sys.argv) > 2 else tempfile.mkdtemp(prefix="rum-store-")
+
+
+def read_json(data):
+    """A gzip or plain JSON upload, or None."""
+    try:
+        return json.loads(gzip.decompress(data) if data[:2] == b"\x1f\x8b" else data)
+    except (OSError, ValueError):
+        return None
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -37,6 +48,23 @@ class Handler(BaseHTTPRequestHandler):
             token = auth[7:].strip()
         email = SESSIONS.get(token)
         return next((u for u in SEED["users"] if u["email"] == email), None)
+
+    def form(self, raw):
+        """Fields and (name, filename, bytes) files of a multipart/form-data body."""
+        msg = email.parser.BytesParser(policy=email.policy.HTTP).parsebytes(
+            b"Content-Type: " + (self.headers.get("Content-Type") or "").encode() + b"\r\n\r\n" + raw)
+        fields, files = {}, []
+        for part in (msg.iter_parts() if msg.is_multipart() else []):
+            name = part.get_param("name", header="content-disposition")
+            data = part.get_payload(decode=True) or b""
+            if part.get_filename():
+                files.append((name, part.get_filename(), data))
+            else:
+                fields[name] = data.decode("utf-8")
+        return fields, files
+
+    def project_for(self, user, pid):
+        return next((p for p in SEED["projects"] if p["project_id"] == str(pid) and user["email"] in p["members"]), None)
 
     def route(self, method):
         url = urlparse(self.path)
@@ -78,7 +106,64 @@ class Handler(BaseHTTPRequestHandler):
             if mode == "list_projects":
                 projects = [p for p in SEED["projects"] if user["email"] in p["members"]]
                 return self.reply(200, {"ok": True, "projects": [
-                    {k: v for k, v in p.items() if k != "members"} for p in projects]})
+                    {k: v for k, v in p.items() if k not in ("members", "disciplines")} for p in projects]})
+            if mode == "list_project_disciplines":
+                project = self.project_for(user, q.get("project_id"))
+                if project is None:
+                    return self.reply(403, {"ok": False, "message": "PROJECT_NOT_ALLOWED"})
+                return self.reply(200, {"ok": True, "disciplines": project.get("disciplines", [])})
+        if url.path in ("/api/dropbox_status.php", "/api/rum_plugin_dropbox_upload.php", "/RUM_Tools/BIM_Office.php"):
+            if user is None:
+                return self.reply(401, {"ok": False, "message": "AUTH_REQUIRED"})
+            fields, files = self.form(raw) if method == "POST" else ({}, [])
+            project = self.project_for(user, fields.get("project_id") or q.get("project_id"))
+            if project is None:
+                return self.reply(403, {"ok": False, "message": "PROJECT_NOT_ALLOWED"})
+            pid = project["project_id"]
+            dropbox_root = os.path.join(STORE, "dropbox", pid)
+            if url.path == "/api/dropbox_status.php":
+                paths = sorted("/" + os.path.relpath(d, dropbox_root).replace(os.sep, "/")
+                               for d, _, names in os.walk(dropbox_root) if names)
+                return self.reply(200, {"ok": True, "configured": True, "linked": bool(paths),
+                                        "root_path": "/RUM/" + project["project_code"], "u_context_paths": paths})
+            if url.path == "/api/rum_plugin_dropbox_upload.php" and method == "POST":
+                folder = os.path.normpath("/" + fields.get("dropbox_path", "").strip("/"))
+                if folder == "/" or not files:
+                    return self.reply(400, {"ok": False, "message": "Faltan dropbox_path o el archivo."})
+                _, filename, data = files[0]
+                target_dir = os.path.join(dropbox_root, folder.lstrip("/"))
+                os.makedirs(target_dir, exist_ok=True)
+                stem, ext = os.path.splitext(os.path.basename(filename))
+                name, n = stem + ext, 1
+                while fields.get("write_mode") != "overwrite" and os.path.exists(os.path.join(target_dir, name)):
+                    name, n = "%s (%d)%s" % (stem, n, ext), n + 1
+                with open(os.path.join(target_dir, name), "wb") as f:
+                    f.write(data)
+                return self.reply(200, {"ok": True, "path": folder + "/" + name})
+            if mode == "upload_document" and method == "POST":
+                codes = [d["code"] for d in project.get("disciplines", [])]
+                if fields.get("discipline") not in codes:
+                    return self.reply(400, {"ok": False, "message": "Disciplina no válida: %s" % fields.get("discipline")})
+                parts = {name: (filename, data) for name, filename, data in files if name in ("geometry", "metadata")}
+                geometry, metadata = (read_json(parts[k][1]) if k in parts else None for k in ("geometry", "metadata"))
+                if not isinstance(geometry, dict) or not isinstance(metadata, dict):
+                    return self.reply(400, {"ok": False, "message": "Geometría y metadatos deben ser JSON (gzip)."})
+                geometry_ids = {str(e.get("id")) for e in geometry.get("elements", []) if isinstance(e, dict)}
+                metadata_ids = set(metadata.get("by_element_id") or {})
+                docs = DOCUMENTS.setdefault(pid, [])
+                same = [d for d in docs if (d["title"], d["discipline"]) == (fields.get("title"), fields["discipline"])]
+                doc = {"title": fields.get("title"), "discipline": fields["discipline"], "status": fields.get("status"),
+                       "document_id": same[0]["document_id"] if same else len({d["document_id"] for d in docs}) + 1,
+                       "version": len(same) + 1, "geometry_count": len(geometry_ids), "metadata_count": len(metadata_ids),
+                       "matched_count": len(geometry_ids & metadata_ids),
+                       "sheets_count": sum(1 for name, _, _ in files if name == "plans[]")}
+                folder = os.path.join(STORE, "cde", pid, str(doc["document_id"]), "v%d" % doc["version"])
+                os.makedirs(folder, exist_ok=True)
+                for _, filename, data in files:
+                    with open(os.path.join(folder, os.path.basename(filename)), "wb") as f:
+                        f.write(data)
+                docs.append(doc)
+                return self.reply(200, dict(doc, ok=True))
         if url.path == "/api/rum_bim_issues_api.php":
             if user is None:
                 return self.reply(401, {"ok": False, "message": "AUTH_REQUIRED"})
