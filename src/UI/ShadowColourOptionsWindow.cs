@@ -9,7 +9,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using BeldeVel.Dependencies;
 
 namespace BeldeVel.UI
 {

@@ -189,6 +189,7 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<Element> ToElements() => _items.ToList();
+        public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
 
         public FilteredElementCollector OfCategory(BuiltInCategory category)
         {
@@ -443,6 +444,8 @@ namespace Autodesk.Revit.DB
     public class XYZ
     {
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public static XYZ Zero { get; } = new XYZ(0, 0, 0);
+        public static XYZ BasisZ { get; } = new XYZ(0, 0, 1);
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -505,6 +508,51 @@ namespace Autodesk.Revit.DB
     {
         public FillPattern FillPattern { get; set; } = new FillPattern();
         public FillPattern GetFillPattern() => FillPattern;
+    }
+
+    /// <summary>A model element whose shape is given directly as geometry.</summary>
+    public class DirectShape : Element
+    {
+        public string ApplicationId { get; set; } = "";
+        public string ApplicationDataId { get; set; } = "";
+
+        public static DirectShape CreateElement(Document document, ElementId categoryId)
+        {
+            document.RequireTransaction();
+            return document.Add(new DirectShape { Category = document.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value) });
+        }
+
+        public void SetShape(IList<GeometryObject> shape)
+        {
+            Geometry = new GeometryElement();
+            Geometry.Objects.AddRange(shape);
+        }
+    }
+
+    public static class GeometryCreationUtilities
+    {
+        /// <summary>A prism: one side face per profile curve, plus bottom and top.</summary>
+        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist)
+        {
+            if (extrusionDist <= 0 || profileLoops.Count == 0)
+                throw new ArgumentException("The extrusion needs a profile and a positive distance.");
+            var solid = new Solid();
+            foreach (var _ in Enumerable.Range(0, profileLoops.Sum(l => l.Count) + 2))
+                solid.Faces.Add(new Face());
+            return solid;
+        }
+    }
+
+    /// <summary>A group instance; ungrouping removes it and leaves its members.</summary>
+    public class Group : Element
+    {
+        public List<ElementId> MemberIds { get; } = new List<ElementId>();
+
+        public ICollection<ElementId> UngroupMembers()
+        {
+            Document.Delete(Id);
+            return MemberIds;
+        }
     }
 
     public class ScheduleSheetInstance : Element
