@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Value.ToString();
     }
 
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
         private long _nextId = 1;
@@ -40,6 +40,7 @@ namespace Autodesk.Revit.DB
         public T Add<T>(T element) where T : Element
         {
             element.Document = this;
+            element.Category ??= element.BuiltInCategoryOfClass is BuiltInCategory bic ? Settings.Categories.get_Item(bic) : null;
             element.Id = new ElementId(_nextId++);
             _elements[element.Id.Value] = element;
             return element;
@@ -146,6 +147,8 @@ namespace Autodesk.Revit.DB
     public class Curve : GeometryObject
     {
         public Reference Reference { get; set; }
+        /// <summary>Points along the curve; a line gives its two ends.</summary>
+        public virtual IList<XYZ> Tessellate() => new List<XYZ>();
     }
 
     public class FaceArray : List<Face>
@@ -271,6 +274,7 @@ namespace Autodesk.Revit.DB
         public XYZ Start { get; private set; }
         public XYZ End { get; private set; }
         public static Line CreateBound(XYZ endpoint1, XYZ endpoint2) => new Line { Start = endpoint1, End = endpoint2 };
+        public override IList<XYZ> Tessellate() => new List<XYZ> { Start, End };
     }
 
     public class CurveLoop : List<Curve>
