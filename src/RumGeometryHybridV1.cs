@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.IO.Compression;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 
 namespace BeldeVel
 {

@@ -8,7 +8,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
-using BeldeVel.Models.Export;
 
 namespace BeldeVel.Services.Export;
 
