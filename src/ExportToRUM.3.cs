@@ -36,9 +36,6 @@ namespace BeldeVel
 {
     public partial class ExportToRUM : IExternalCommand
     {
-        // Link slot — encoded into the upper bits of the element id:
-        // 11 bits for the slot index, native ids in the lower 53 bits.
-        private const int MaxFederatedLinkSlots = 2047;
         private static long TryElementIdToLong(ElementId id)
         {
             // Null and invalid ids both map to -1, so callers get one sentinel for "no element".

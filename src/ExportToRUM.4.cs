@@ -18,16 +18,6 @@ namespace BeldeVel
 {
     public partial class ExportToRUM : IExternalCommand
     {
-        /// <summary>
-        /// Used only in BuildSimplePlantingMeshes, as the ratio of the footprint that the location
-        /// point may sit away from the bounding-box centre before the box is ignored.
-        /// </summary>
-        private const double TopographyFaceTriangulationLodFine = 0.75;
-        /// <summary>
-        /// Used in AppendMeshGeometry as a bit mask, so the time budget is re-checked only when the
-        /// triangle index is a multiple of 2048.
-        /// </summary>
-        private const int MaxFederatedLinkSlots = 2047;
 
         /// <summary>
         /// Returns true only for curtain walls and walls whose estimated solid face count is over

@@ -23,14 +23,6 @@ namespace BeldeVel
 {
     public partial class ExportToRUM : IExternalCommand
     {
-        /// <summary>
-        /// Level-of-detail values for topography face triangulation.
-        /// GetTopographyFaceTriangulationLod picks one by preset and uses a literal 0.5 for
-        /// Performance.
-        /// </summary>
-        private const double TopographyFaceTriangulationLodFine = 0.75;
-        private const double TopographyFaceTriangulationLodBalanced = 0.85;
-        private const double TopographyFaceTriangulationLodBalancedLarge = 0.65;
 
         // Triangle budget controlled by preset (Performance/Balanced/Fine)
 

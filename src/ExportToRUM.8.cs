@@ -39,22 +39,6 @@ namespace BeldeVel
 {
     public partial class ExportToRUM : IExternalCommand
     {
-        /// <summary>
-        /// Read only when picking the topography face detail in CreateRumTypeGeomForElementExport.
-        /// </summary>
-        private bool _exportBalancedLargeModelSpeedMode;
-
-        /// <summary>
-        /// Time budget in milliseconds when a Revit topography element is triangulated under a
-        /// deadline; any other element with a budget gets 60000 ms instead.
-        /// </summary>
-        private const int RevitTopographyProcessGeoTimeBudgetMs = 90000;
-
-        /// <summary>
-        /// Hosted structural/building assemblies can contain very high-density faces (for example, post-tension anchors).
-        /// Use a lighter triangulation LOD for these families to avoid export stalls at 99%.
-        /// </summary>
-        private const double HostHeavyFaceTriangulationLod = 0.48;
 
         /// <summary>
         /// Walks a geometry tree and grows min/max to enclose it in the coordinates given by
