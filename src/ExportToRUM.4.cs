@@ -18,7 +18,6 @@ namespace BeldeVel
 {
     public partial class ExportToRUM : IExternalCommand
     {
-
         /// <summary>
         /// Returns true only for curtain walls and walls whose estimated solid face count is over
         /// the preset's limit; elements that need real host, full family or full topography

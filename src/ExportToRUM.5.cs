@@ -23,7 +23,6 @@ namespace BeldeVel
 {
     public partial class ExportToRUM : IExternalCommand
     {
-
         // Triangle budget controlled by preset (Performance/Balanced/Fine)
 
         /// <summary>

@@ -39,7 +39,6 @@ namespace BeldeVel
 {
     public partial class ExportToRUM : IExternalCommand
     {
-
         /// <summary>
         /// Walks a geometry tree and grows min/max to enclose it in the coordinates given by
         /// transform, returning true if at least one point was added. Solids add their transformed
