@@ -12,6 +12,12 @@ namespace BeldeVel.Commands
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
+            return OpenOnActiveDocument(commandData, ref message, (uiapp, doc) => new UI_SheetsManagerWindow(uiapp, doc));
+        }
+
+        /// <summary>Shows the manager window that createWindow builds on the active document; fails without one.</summary>
+        internal static Result OpenOnActiveDocument(ExternalCommandData commandData, ref string message, Func<UIApplication, Document, System.Windows.Window> createWindow)
+        {
             var uiapp = commandData.Application;
             var doc = uiapp.ActiveUIDocument?.Document;
             if (doc == null)
@@ -20,7 +26,7 @@ namespace BeldeVel.Commands
                 return Result.Failed;
             }
 
-            new UI_SheetsManagerWindow(uiapp, doc).ShowDialog();
+            createWindow(uiapp, doc).ShowDialog();
             return Result.Succeeded;
         }
     }

@@ -12,16 +12,7 @@ namespace BeldeVel.Commands
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            var uiapp = commandData.Application;
-            var doc = uiapp.ActiveUIDocument?.Document;
-            if (doc == null)
-            {
-                message = "No hay documento activo.";
-                return Result.Failed;
-            }
-
-            new UI_ViewsManagerWindow(uiapp, doc).ShowDialog();
-            return Result.Succeeded;
+            return CmdSheetsManager.OpenOnActiveDocument(commandData, ref message, (uiapp, doc) => new UI_ViewsManagerWindow(uiapp, doc));
         }
     }
 }
