@@ -25,10 +25,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using ClosedXML.Excel;
 using Microsoft.Web.WebView2.Core;
@@ -855,7 +851,7 @@ namespace BeldeVel
         /// Builds a geometry request without references. Either the view or the detail level is
         /// set, never both, so detailLevel has no effect whenever a view is given.
         /// </summary>
-        private static Options CreateGeometryOptions(bool includeNonVisibleObjects, ViewDetailLevel detailLevel, View view)
+        private static Options CreateGeometryOptions(bool includeNonVisibleObjects, ViewDetailLevel detailLevel, View view = null)
         {
             Options options = new Options
             {

@@ -25,7 +25,6 @@ using System.Windows;
 using System.Windows.Media;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using ClosedXML.Excel;
 using Newtonsoft.Json;

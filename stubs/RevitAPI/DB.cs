@@ -116,10 +116,26 @@ namespace Autodesk.Revit.DB
 
     public class Mesh : GeometryObject
     {
-        public int NumTriangles { get; set; }
+        private int? _numTriangles;
+        public IList<XYZ> Vertices { get; set; } = new List<XYZ>();
+        /// <summary>Three vertex indices per triangle.</summary>
+        public List<int> TriangleIndices { get; set; } = new List<int>();
+        public int NumTriangles { get => _numTriangles ?? TriangleIndices.Count / 3; set => _numTriangles = value; }
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(TriangleIndices, index * 3);
     }
 
-    public class GeometryObject { }
+    public class MeshTriangle
+    {
+        private readonly List<int> _indices;
+        private readonly int _start;
+        internal MeshTriangle(List<int> indices, int start) { _indices = indices; _start = start; }
+        public uint get_Index(int vertex) => (uint)_indices[_start + vertex];
+    }
+
+    public class GeometryObject
+    {
+        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
+    }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
@@ -132,6 +148,7 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The nested geometry; the stand-in applies no transform, so both views return it.</summary>
         public GeometryElement Geometry { get; set; }
+        public Transform Transform { get; set; } = Transform.Identity;
         public GeometryElement GetInstanceGeometry() => Geometry;
         public GeometryElement GetSymbolGeometry() => Geometry;
     }
@@ -142,6 +159,7 @@ namespace Autodesk.Revit.DB
         /// <summary>What Triangulate returns; code or tests set it.</summary>
         public Mesh Triangulation { get; set; }
         public Mesh Triangulate() => Triangulation;
+        public Mesh Triangulate(double levelOfDetail) => Triangulation;
     }
 
     public class Curve : GeometryObject
@@ -149,6 +167,22 @@ namespace Autodesk.Revit.DB
         public Reference Reference { get; set; }
         /// <summary>Points along the curve; a line gives its two ends.</summary>
         public virtual IList<XYZ> Tessellate() => new List<XYZ>();
+        public XYZ GetEndPoint(int index) => index == 0 ? Tessellate().First() : Tessellate().Last();
+        /// <summary>The stand-in measures and evaluates the straight chord between the two ends.</summary>
+        public double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
+        public XYZ Evaluate(double parameter, bool normalized) =>
+            GetEndPoint(0) + (GetEndPoint(1) - GetEndPoint(0)) * (normalized ? parameter : parameter / Length);
+    }
+
+    public class Edge
+    {
+        public Curve Curve { get; set; }
+        public Curve AsCurve() => Curve;
+    }
+
+    public class EdgeArray : List<Edge>
+    {
+        public bool IsEmpty => Count == 0;
     }
 
     public class FaceArray : List<Face>
@@ -159,6 +193,11 @@ namespace Autodesk.Revit.DB
     public class Solid : GeometryObject
     {
         public FaceArray Faces { get; } = new FaceArray();
+        public EdgeArray Edges { get; } = new EdgeArray();
+        public double Volume { get; set; }
+        /// <summary>The box around the faces' triangulated vertices.</summary>
+        public BoundingBoxXYZ GetBoundingBox() =>
+            BoundingBoxXYZ.Around(Faces.Where(f => f.Triangulation != null).SelectMany(f => f.Triangulation.Vertices).ToList());
     }
 
     /// <summary>A reference to an element; a link reference also names the link instance it goes through.</summary>
@@ -177,6 +216,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The linked document, or null when the link is not loaded.</summary>
         public Document LinkDocument { get; set; }
         public Document GetLinkDocument() => LinkDocument;
+        public Transform Transform { get; set; } = Transform.Identity;
+        public Transform GetTotalTransform() => Transform;
     }
 
     public class FilteredElementCollector : IEnumerable<Element>
@@ -220,6 +261,8 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         public bool IsEditable { get; set; } = true;
+        public bool IsInPlace { get; set; }
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
         /// <summary>The family's own document, which EditFamily opens.</summary>
         public Document FamilyDocument { get; set; }
     }
@@ -348,7 +391,20 @@ namespace Autodesk.Revit.DB
 
     public class Transform
     {
-        public static Transform Identity { get; } = new Transform();
+        public static Transform Identity => new Transform();
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ BasisX { get; set; } = XYZ.BasisX;
+        public XYZ BasisY { get; set; } = XYZ.BasisY;
+        public XYZ BasisZ { get; set; } = XYZ.BasisZ;
+        public bool IsIdentity => Origin.GetLength() == 0 && BasisX.DistanceTo(XYZ.BasisX) == 0
+            && BasisY.DistanceTo(XYZ.BasisY) == 0 && BasisZ.DistanceTo(XYZ.BasisZ) == 0;
+        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
+        /// <summary>This transform applied after the right one.</summary>
+        public Transform Multiply(Transform right) => new Transform
+        {
+            Origin = OfPoint(right.Origin), BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ)
+        };
     }
 
     public static class ElementTransformUtils
@@ -396,6 +452,7 @@ namespace Autodesk.Revit.DB
     public class FamilySymbol : ElementType
     {
         public string FamilyName { get; set; } = "";
+        public Family Family { get; set; }
     }
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
@@ -449,7 +506,17 @@ namespace Autodesk.Revit.DB
     {
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public static XYZ Zero { get; } = new XYZ(0, 0, 0);
+        public static XYZ BasisX { get; } = new XYZ(1, 0, 0);
+        public static XYZ BasisY { get; } = new XYZ(0, 1, 0);
         public static XYZ BasisZ { get; } = new XYZ(0, 0, 1);
+        public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static XYZ operator *(XYZ a, double f) => new XYZ(a.X * f, a.Y * f, a.Z * f);
+        public XYZ Multiply(double f) => this * f;
+        public XYZ CrossProduct(XYZ b) => new XYZ(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
+        public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public double DistanceTo(XYZ other) => (this - other).GetLength();
+        public XYZ Normalize() => GetLength() == 0 ? this : this * (1 / GetLength());
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -625,6 +692,7 @@ namespace Autodesk.Revit.DB
     {
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
 
         /// <summary>Templates and sheets are not duplicated; only plans, sections and elevations take dependents.</summary>
         public bool CanViewBeDuplicated(ViewDuplicateOption option) =>

@@ -32,7 +32,16 @@ namespace Autodesk.Revit.DB
         internal virtual BuiltInCategory? BuiltInCategoryOfClass => null;
 
         internal virtual IEnumerable<XYZ> OutlinePoints() =>
-            (Location as LocationCurve)?.Curve?.Tessellate() ?? Enumerable.Empty<XYZ>();
+            ((Location as LocationCurve)?.Curve?.Tessellate() ?? Enumerable.Empty<XYZ>()).Concat(GeometryPoints(Geometry));
+
+        private static IEnumerable<XYZ> GeometryPoints(IEnumerable<GeometryObject> geometry) =>
+            geometry?.SelectMany(g => g switch
+            {
+                Mesh mesh => mesh.Vertices,
+                Solid solid => solid.Faces.Where(f => f.Triangulation != null).SelectMany(f => f.Triangulation.Vertices),
+                GeometryInstance instance => GeometryPoints(instance.Geometry).Select(instance.Transform.OfPoint),
+                _ => Enumerable.Empty<XYZ>()
+            }) ?? Enumerable.Empty<XYZ>();
     }
 
     public class BoundingBoxXYZ
@@ -51,7 +60,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Wall : Element
+    public class Wall : HostObject
     {
         /// <summary>Thickness in feet.</summary>
         public double Width { get; set; }
@@ -111,6 +120,8 @@ namespace Autodesk.Revit.DB.Architecture
         /// <summary>The closed loops around the room; code or tests set them.</summary>
         public IList<IList<BoundarySegment>> Boundary { get; set; } = new List<IList<BoundarySegment>>();
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => Boundary;
+        /// <summary>The room's closed volume; code or tests set it.</summary>
+        public GeometryElement ClosedShell { get; set; }
         internal override BuiltInCategory? BuiltInCategoryOfClass => BuiltInCategory.OST_Rooms;
         internal override IEnumerable<XYZ> OutlinePoints() => Boundary.SelectMany(loop => loop).SelectMany(seg => seg.GetCurve().Tessellate());
     }
