@@ -648,6 +648,15 @@ namespace BeldeVel
                             ref meshTrianglesPerIterationForElement);
                     }
 
+                    if (geometryLe64kTriangleBudget)
+                    {
+                        ApplyTopographyMeshBudgets(
+                            options.GeometryPreset,
+                            balancedLargeModelSpeedMode,
+                            ref meshVerticesPerIterationForElement,
+                            ref meshTrianglesPerIterationForElement);
+                    }
+
                     if (isFloorElement)
                     {
                         ApplyFloorMeshBudgets(

@@ -77,20 +77,22 @@ namespace BeldeVel
             data.VertexNormalDecimals = _exportVertexNormalDecimals;
         }
 
-        /// <summary>A box over the element's bounding box, or a small octahedron at its location point.</summary>
+        /// <summary>
+        /// A box over the element's bounding box (for wall-like elements without one, the box
+        /// around their location line), or a small octahedron at its location point.
+        /// </summary>
         private List<RumMesh> BuildPlaceholderMeshes(Element element)
         {
             var data = new RumTypeGeom();
             ApplyExportVertexPrecision(data);
-            BoundingBoxXYZ box = TryGetBoundingBox(element, null);
-            if (box?.Min != null && box?.Max != null)
+            if (TryGetElementBounds(element, out XYZ min, out XYZ max) || TryGetWallLikePlaceholderAabb(element, out min, out max))
             {
                 AddBoxMesh(
                     data,
-                    (box.Min + box.Max) * 0.5,
-                    Math.Max(box.Max.X - box.Min.X, 0.01),
-                    Math.Max(box.Max.Y - box.Min.Y, 0.01),
-                    Math.Max(box.Max.Z - box.Min.Z, 0.01));
+                    (min + max) * 0.5,
+                    Math.Max(max.X - min.X, 0.01),
+                    Math.Max(max.Y - min.Y, 0.01),
+                    Math.Max(max.Z - min.Z, 0.01));
             }
             else if (element?.Location is LocationPoint p && p.Point != null)
             {
