@@ -55,6 +55,7 @@ namespace Autodesk.Revit.DB
             if (System.IO.File.Exists(filepath) && !options.OverwriteExistingFile)
                 throw new InvalidOperationException("File exists: " + filepath);
             System.IO.File.WriteAllLines(filepath, new[] { Title }.Concat(Elements.Select(e => e.Id + "\t" + e.GetType().Name + "\t" + e.Name)));
+            PathName = filepath;
         }
 
         public bool Close(bool saveModified) => true;

@@ -115,6 +115,21 @@ namespace BeldeVel.Tests
         }
 
         [Fact]
+        public void Export_gate_blocks_an_unsaved_project_without_rum_bindings_and_passes_after_start_with_rum_and_save()
+        {
+            var uiapp = OpenProject(out var doc);
+
+            var critical = RumPreflightService.Run(doc).Where(i => i.IsCritical).ToList();
+            Assert.Equal(new[] { ("El proyecto no está guardado.", false), ("RUM_Level no está vinculado a categorías.", true) },
+                critical.Take(2).Select(i => (i.Message, i.CanAutoFix)));
+            Assert.StartsWith("RUM_Publish", critical[2].Message);
+
+            RumSetupWorkflow.StartWithRum(uiapp);
+            doc.SaveAs(Path.Combine(_config, "Torre.rvt"), new SaveAsOptions());
+            Assert.Empty(RumPreflightService.Run(doc).Select(i => i.Message));
+        }
+
+        [Fact]
         public void Wizard_choice_is_applied_to_the_session_project_information_and_welcome_text()
         {
             var uiapp = OpenProject(out var doc);
