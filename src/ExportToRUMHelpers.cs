@@ -13,6 +13,7 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BeldeVel.Models;
+using BeldeVel.Services;
 
 namespace BeldeVel
 {
@@ -43,7 +44,7 @@ namespace BeldeVel
 
         private static bool IsStructuralProfileElement(Element element)
         {
-            BuiltInCategory? bic = element?.Category != null ? GetBuiltInCategory(element.Category) : null;
+            BuiltInCategory? bic = GetBuiltInCategory(element?.Category);
             return bic == BuiltInCategory.OST_StructuralFraming
                 || bic == BuiltInCategory.OST_StructuralColumns
                 || bic == BuiltInCategory.OST_StructuralTruss
@@ -312,25 +313,16 @@ namespace BeldeVel
             return georef;
         }
 
+        /// <summary>The Project Information parameters that the setup writes, keyed by their English names.</summary>
         private static void TryPopulateProjectInformationMetadata(Document doc, RumMetadataV1 meta)
         {
             ProjectInfo info = doc?.ProjectInformation;
             if (info == null)
                 return;
-            var values = new Dictionary<string, string>();
-            foreach (var (key, bip) in new[]
-            {
-                ("name", BuiltInParameter.PROJECT_NAME), ("number", BuiltInParameter.PROJECT_NUMBER),
-                ("client", BuiltInParameter.CLIENT_NAME), ("address", BuiltInParameter.PROJECT_ADDRESS),
-                ("status", BuiltInParameter.PROJECT_STATUS), ("issue_date", BuiltInParameter.PROJECT_ISSUE_DATE)
-            })
-            {
-                string value = info.get_Parameter(bip)?.AsString();
-                if (!string.IsNullOrWhiteSpace(value))
-                    values[key] = value;
-            }
-
-            meta.project_information = values;
+            meta.project_information = RumProjectSetupService.BuiltinProjectInformationPairs
+                .Select(pair => (pair.Name, Value: RumProjectSetupService.ResolveProjectInformationParameter(info, pair.Bip, pair.Name)?.AsString()))
+                .Where(entry => !string.IsNullOrWhiteSpace(entry.Value))
+                .ToDictionary(entry => entry.Name, entry => entry.Value);
         }
 
         private static void WriteJsonGzip<T>(string path, T value, JsonSerializerOptions options, CompressionLevel level)

@@ -196,9 +196,9 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces { get; } = new FaceArray();
         public EdgeArray Edges { get; } = new EdgeArray();
         public double Volume { get; set; }
-        /// <summary>The box around the faces' triangulated vertices.</summary>
-        public BoundingBoxXYZ GetBoundingBox() =>
-            BoundingBoxXYZ.Around(Faces.Where(f => f.Triangulation != null).SelectMany(f => f.Triangulation.Vertices).ToList());
+        /// <summary>The faces' triangulated vertices.</summary>
+        internal IEnumerable<XYZ> Points => Faces.Where(f => f.Triangulation != null).SelectMany(f => f.Triangulation.Vertices);
+        public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.Around(Points);
     }
 
     /// <summary>A reference to an element; a link reference also names the link instance it goes through.</summary>

@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
             geometry?.SelectMany(g => g switch
             {
                 Mesh mesh => mesh.Vertices,
-                Solid solid => solid.Faces.Where(f => f.Triangulation != null).SelectMany(f => f.Triangulation.Vertices),
+                Solid solid => solid.Points,
                 GeometryInstance instance => GeometryPoints(instance.Geometry).Select(instance.Transform.OfPoint),
                 _ => Enumerable.Empty<XYZ>()
             }) ?? Enumerable.Empty<XYZ>();
