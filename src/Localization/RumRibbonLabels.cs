@@ -16,11 +16,11 @@ namespace BeldeVel.Localization
         public static string ImportButton() => T("Importar\nparámetros", "Import\nparameters");
         public static string ImportTooltip() => T("Importa los parámetros RÜM al proyecto.", "Imports the RÜM parameters into the project.");
         public static string TimeTrackerButton() => T("Registro\nde tiempo", "Time\ntracker");
-        public static string TimeTrackerTooltip() => T("Registra el tiempo dedicado al proyecto.", "Logs the time spent on the project.");
+        public static string TimeTrackerTooltip() => T("Abre la ventana de registro de tiempo.", "Opens the time tracker window.");
         public static string OpenCdeButton() => T("Abrir\nCDE", "Open\nCDE");
         public static string OpenCdeTooltip() => T("Abre el entorno común de datos del proyecto.", "Opens the project's common data environment.");
         public static string OpenRumModelButton() => T("Abrir\nmodelo RÜM", "Open\nRÜM model");
-        public static string OpenRumModelTooltip() => T("Abre este modelo en el visor de RÜM.", "Opens this model in the RÜM viewer.");
+        public static string OpenRumModelTooltip() => T("Abre en el navegador la gestión de issues del proyecto en RÜM.", "Opens the project's issues management page in RÜM in the browser.");
         public static string ProjectParametersButton() => T("Parámetros\nde proyecto", "Project\nparameters");
         public static string ProjectParametersTooltip() => T("Gestiona los parámetros de proyecto.", "Manages the project parameters.");
         public static string SheetsManagerButton() => T("Gestor\nde planos", "Sheets\nmanager");
@@ -38,7 +38,7 @@ namespace BeldeVel.Localization
         public static string UnitConverterButton() => T("Conversor\nde unidades", "Unit\nconverter");
         public static string UnitConverterTooltip() => T("Convierte valores entre unidades.", "Converts values between units.");
         public static string UAssistantButton() => T("Asistente\nRÜM", "RÜM\nassistant");
-        public static string UAssistantTooltip() => T("Pide al asistente que actúe sobre el modelo.", "Asks the assistant to act on the model.");
+        public static string UAssistantTooltip() => T("Envía un mensaje al asistente y muestra su respuesta.", "Sends a message to the assistant and shows its reply.");
 
         public static string StartupErrorMessage(string message) =>
             T("No se pudo iniciar RÜM Tools: ", "RÜM Tools could not start: ") + message;
