@@ -98,6 +98,7 @@ namespace Autodesk.Revit.DB
             copy.Document = null;
             copy.Id = null;
             copy.UniqueId = Guid.NewGuid().ToString();
+            copy._parameters = _parameters.ToDictionary(kv => kv.Key, kv => kv.Value.CopyFor(copy));
             return copy;
         }
         /// <summary>What get_Geometry returns; code or tests set it.</summary>
@@ -233,6 +234,12 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
+        public FilteredElementCollector WhereElementIsElementType()
+        {
+            _items = _items.OfType<ElementType>();
+            return this;
+        }
+
         public IList<Element> ToElements() => _items.ToList();
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
 
@@ -242,8 +249,11 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
+        /// <summary>Like Revit, refuses Element itself: it is not a class the collector can filter on.</summary>
         public FilteredElementCollector OfClass(Type type)
         {
+            if (type == typeof(Element))
+                throw new ArgumentException("Input type(Autodesk.Revit.DB.Element) is not a recognized Revit API type", nameof(type));
             _items = _items.Where(type.IsInstanceOfType);
             return this;
         }

@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
 
         public IList<Parameter> Parameters =>
             (Document?.ParameterBindings.Entries.Select(e => LookupParameter(e.Definition.Name)) ?? Enumerable.Empty<Parameter>())
-                .Concat(_parameters.Values).Where(p => p != null).Distinct().ToList();
+                .Concat(_parameters.Values.Where(p => p.Definition is InternalDefinition)).Where(p => p != null).Distinct().ToList();
     }
 
     public class Floor : HostObject { }

@@ -17,6 +17,8 @@ namespace Autodesk.Revit.DB
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
         public override string ToString() => TypeId;
+        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a?.Equals(b) ?? b is null;
+        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
     }
 
     public static class GroupTypeId
@@ -280,6 +282,7 @@ namespace Autodesk.Revit.DB
         internal Parameter(Element element, Definition definition) { Element = element; Definition = definition; }
         public Element Element { get; }
         public Definition Definition { get; }
+        internal Parameter CopyFor(Element element) => new Parameter(element, Definition) { _value = _value, IsReadOnly = IsReadOnly };
         public StorageType StorageType => Definition.StorageType;
         public bool IsReadOnly { get; set; }
         public bool HasValue => _value != null;
@@ -301,6 +304,9 @@ namespace Autodesk.Revit.DB
         public double AsDouble() => _value is double d ? d : 0;
         public int AsInteger() => _value is int i ? i : 0;
         public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
+        /// <summary>Takes a number as AsValueString shows it (the stand-in's numbers have no display units).</summary>
+        public bool SetValueString(string text) =>
+            StorageType == StorageType.Double && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && Set(d);
         public string AsValueString() => _value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : _value?.ToString();
     }
 
@@ -315,7 +321,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        private readonly Dictionary<string, Parameter> _parameters = new Dictionary<string, Parameter>();
+        private Dictionary<string, Parameter> _parameters = new Dictionary<string, Parameter>();
 
         private static StorageType BuiltInStorage(BuiltInParameter p) => p switch
         {
@@ -337,17 +343,15 @@ namespace Autodesk.Revit.DB
             return p;
         }
 
-        /// <summary>A project parameter bound to this element's category (instance binding, or type binding on an element type).</summary>
+        /// <summary>A project parameter bound to this element's category (instance binding, or type binding on an element type); none once its binding is removed.</summary>
         public Parameter LookupParameter(string name)
         {
-            if (_parameters.TryGetValue(name, out var p))
-                return p;
             var category = Category ?? (this is ProjectInfo ? Document?.Settings.Categories.get_Item(BuiltInCategory.OST_ProjectInformation) : null);
             var entry = Document?.ParameterBindings.Entries.FirstOrDefault(e => e.Definition.Name == name
                 && e.Binding is ElementBinding b && b.Categories.Contains(category) && (e.Binding is TypeBinding) == (this is ElementType));
             if (entry?.Definition == null)
                 return null;
-            return _parameters[name] = new Parameter(this, entry.Value.Definition);
+            return _parameters.TryGetValue(name, out var p) ? p : _parameters[name] = new Parameter(this, entry.Value.Definition);
         }
     }
 }

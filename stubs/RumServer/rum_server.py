@@ -34,6 +34,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
+        self.send_header("Connection", "close")  # each reply closes its connection (HTTP/1.0)
         self.end_headers()
         self.wfile.write(data)
 
@@ -106,7 +107,7 @@ class Handler(BaseHTTPRequestHandler):
             if mode == "list_projects":
                 projects = [p for p in SEED["projects"] if user["email"] in p["members"]]
                 return self.reply(200, {"ok": True, "projects": [
-                    {k: v for k, v in p.items() if k not in ("members", "disciplines")} for p in projects]})
+                    {k: v for k, v in p.items() if k not in ("members", "disciplines", "dropbox")} for p in projects]})
             if mode == "list_project_disciplines":
                 project = self.project_for(user, q.get("project_id"))
                 if project is None:
@@ -122,24 +123,26 @@ class Handler(BaseHTTPRequestHandler):
             pid = project["project_id"]
             dropbox_root = os.path.join(STORE, "dropbox", pid)
             if url.path == "/api/dropbox_status.php":
-                paths = sorted("/" + os.path.relpath(d, dropbox_root).replace(os.sep, "/")
-                               for d, _, names in os.walk(dropbox_root) if names)
-                return self.reply(200, {"ok": True, "configured": True, "linked": bool(paths),
-                                        "root_path": "/RUM/" + project["project_code"], "u_context_paths": paths})
+                link = project.get("dropbox") or {}
+                paths = sorted(set(link.get("u_context_paths", [])) | {
+                    os.path.normpath("/" + os.path.relpath(d, dropbox_root)) for d, _, names in os.walk(dropbox_root) if names})
+                return self.reply(200, {"ok": True, "configured": True, "linked": bool(link),
+                                        "root_path": link.get("root_path", ""), "u_context_paths": paths})
             if url.path == "/api/rum_plugin_dropbox_upload.php" and method == "POST":
-                folder = os.path.normpath("/" + fields.get("dropbox_path", "").strip("/"))
-                if folder == "/" or not files:
+                path = os.path.normpath("/" + fields.get("dropbox_path", "").strip("/"))
+                folder, filename = os.path.split(path)
+                if folder == "/" and not filename or not files:
                     return self.reply(400, {"ok": False, "message": "Faltan dropbox_path o el archivo."})
-                _, filename, data = files[0]
+                _, _, data = files[0]
                 target_dir = os.path.join(dropbox_root, folder.lstrip("/"))
                 os.makedirs(target_dir, exist_ok=True)
-                stem, ext = os.path.splitext(os.path.basename(filename))
+                stem, ext = os.path.splitext(filename)
                 name, n = stem + ext, 1
                 while fields.get("write_mode") != "overwrite" and os.path.exists(os.path.join(target_dir, name)):
                     name, n = "%s (%d)%s" % (stem, n, ext), n + 1
                 with open(os.path.join(target_dir, name), "wb") as f:
                     f.write(data)
-                return self.reply(200, {"ok": True, "path": folder + "/" + name})
+                return self.reply(200, {"ok": True, "path": folder.rstrip("/") + "/" + name})
             if mode == "upload_document" and method == "POST":
                 codes = [d["code"] for d in project.get("disciplines", [])]
                 if fields.get("discipline") not in codes:

@@ -56,12 +56,15 @@ namespace BeldeVel.Tests
         }
 
         [Fact]
-        public async Task Dropbox_status_reports_the_projects_folder_and_refuses_other_projects()
+        public async Task Dropbox_status_reports_the_linked_folders_and_refuses_other_projects()
         {
             var client = new RumDropboxStatusClient(await SignIn());
             var status = await client.FetchAsync(101);
-            Assert.Equal((true, true, false, "/RUM/P-101"), (status.Ok, status.Configured, status.Linked, status.RootPath));
+            Assert.Equal((true, true, true, "/RUM/P-101"), (status.Ok, status.Configured, status.Linked, status.RootPath));
+            Assert.Contains("/RUM/P-101/Planos", status.UContextPaths);
             Assert.Equal("PROJECT_NOT_ALLOWED", (await client.FetchAsync(102)).Message);
+            var other = new TestSessionStore((await RumSessionHttpClient.PostPasswordLoginAsync("luis@example.com", "rum-demo")).CookieHeader);
+            Assert.False((await new RumDropboxStatusClient(other).FetchAsync(102)).Linked);
         }
 
         [Fact]
