@@ -67,7 +67,7 @@ namespace BeldeVel
                     // Cada vez que el script avanza, actualizamos la ventana
                     win.UpdateMessage(msg);
                     DoEvents(win);
-                }, forceRefreshCatalog: true);
+                });
 
                 // The issue-status binding runs only after a successful import, and its outcome
                 // does not change the result this command returns.

@@ -87,9 +87,11 @@ namespace BeldeVel
             PatternsGrid.ItemsSource = ChkOnlyCadCandidates.IsChecked == true ? _patterns.Where(p => p.CadCandidate).ToList() : _patterns;
         }
 
+        /// <summary>Only the rows the grid shows: with "Solo candidatos CAD" ticked, hidden patterns keep their choice.</summary>
         private void SetPatterns(Func<DocumentCleanupService.PatternRow, bool> selected)
         {
-            _patterns.ForEach(r => r.Selected = selected(r));
+            foreach (DocumentCleanupService.PatternRow r in PatternsGrid.ItemsSource)
+                r.Selected = selected(r);
             PatternsGrid.Items.Refresh();
         }
 

@@ -105,7 +105,8 @@ namespace BeldeVel.Services
             bool ok = p != null && !p.IsReadOnly && p.StorageType switch
             {
                 StorageType.String => p.Set(value),
-                StorageType.Double => double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && p.Set(d),
+                // Values are read in display units (AsValueString), so numbers are written in them too.
+                StorageType.Double => p.SetValueString(value),
                 StorageType.Integer => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) && p.Set(i),
                 _ => false
             };

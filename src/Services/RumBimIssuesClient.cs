@@ -89,8 +89,8 @@ namespace BeldeVel.Services
                 Priority = item.Value<string>("priority"),
                 Title = item.Value<string>("title"),
                 ClashKey = item.Value<string>("clash_key"),
-                ElementA = item.Value<string>("element_a"),
-                ElementB = item.Value<string>("element_b"),
+                ElementA = item.Value<string>("elem_a"),
+                ElementB = item.Value<string>("elem_b"),
                 Assignee = item.Value<string>("assignee"),
                 Consultant = item.Value<string>("consultant"),
                 ValidationStatus = item.Value<string>("validation_status")

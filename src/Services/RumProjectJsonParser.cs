@@ -74,6 +74,7 @@ namespace BeldeVel.Services
                         ProjectId = GetTokenValue(item, "project_id", "projectId", "id"),
                         ProjectCode = GetTokenValue(item, "project_code", "projectCode", "code", "project_number", "projectNumber"),
                         ProjectName = GetTokenValue(item, "project_name", "projectName", "name", "title"),
+                        ProjectRole = GetTokenValue(item, "project_role", "projectRole", "role", "user_role", "membership_role"),
                         WorkspaceMode = NormalizeWorkspaceMode(GetTokenValue(
                             item,
                             "workspace_mode",

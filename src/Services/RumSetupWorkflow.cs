@@ -460,18 +460,17 @@ namespace BeldeVel.Services
                 {
                     return anyType;
                 }
-            }
 
-            // Multiplies the type's current size by 1.35 every time this runs, including for a
-            // type that already existed. For example, 2.5 mm becomes 3.375 mm; a zero or negative
-            // size is left as it is.
-            var textSizeParam = onboardingType.get_Parameter(BuiltInParameter.TEXT_SIZE);
-            if (textSizeParam != null && !textSizeParam.IsReadOnly)
-            {
-                var current = textSizeParam.AsDouble();
-                if (current > 0)
+                // Only the new type is scaled: its copied size is multiplied by 1.35 once, so
+                // 2.5 mm becomes 3.375 mm; a zero or negative size is left as it is.
+                var textSizeParam = onboardingType.get_Parameter(BuiltInParameter.TEXT_SIZE);
+                if (textSizeParam != null && !textSizeParam.IsReadOnly)
                 {
-                    textSizeParam.Set(current * 1.35);
+                    var current = textSizeParam.AsDouble();
+                    if (current > 0)
+                    {
+                        textSizeParam.Set(current * 1.35);
+                    }
                 }
             }
 

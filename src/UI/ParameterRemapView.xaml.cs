@@ -54,7 +54,7 @@ namespace BeldeVel.UI
             var ids = _uiapp.ActiveUIDocument.Selection.GetElementIds();
             return ids.Count > 0
                 ? ids.Select(Doc.GetElement).Where(e => e != null).ToList()
-                : new Autodesk.Revit.DB.FilteredElementCollector(Doc).OfClass(typeof(Autodesk.Revit.DB.Element)).ToList();
+                : new Autodesk.Revit.DB.FilteredElementCollector(Doc).WhereElementIsNotElementType().ToList();
         }
 
         private void LoadParameterNames()

@@ -21,13 +21,24 @@ namespace BeldeVel.UI
         private async void OnSendClick(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrWhiteSpace(MessageText.Text)) return;
-            var service = new RumAssistantService(new RumApiClient(new RumAssistantSettingsStore().Load(), new RumAuthStore()));
             SendButton.IsEnabled = false;
-            var reply = CopilotCheck.IsChecked == true
-                ? await service.SendCopilotAsync(MessageText.Text, CancellationToken.None)
-                : await service.SendChatAsync(MessageText.Text, null, CancellationToken.None);
-            SendButton.IsEnabled = true;
-            ReplyText.Text = reply.IsSuccess ? reply.Reply : reply.ErrorMessage;
+            try
+            {
+                var service = new RumAssistantService(new RumApiClient(new RumAssistantSettingsStore().Load(), new RumAuthStore()));
+                var reply = CopilotCheck.IsChecked == true
+                    ? await service.SendCopilotAsync(MessageText.Text, CancellationToken.None)
+                    : await service.SendChatAsync(MessageText.Text, null, CancellationToken.None);
+                ReplyText.Text = reply.IsSuccess ? reply.Reply : reply.ErrorMessage;
+            }
+            catch (Exception ex)
+            {
+                // A base URL without a scheme or a blank one throws here.
+                ReplyText.Text = ex.Message;
+            }
+            finally
+            {
+                SendButton.IsEnabled = true;
+            }
         }
 
         private void OnSettingsClick(object sender, RoutedEventArgs e)

@@ -24,7 +24,7 @@ namespace BeldeVel.Tests
             Assert.True(meta.Ok, meta.Message);
             Assert.Contains("Alta", meta.Priorities);
 
-            var source = new JObject { ["title"] = "Muro contra conducto", ["element_a"] = "12", ["element_b"] = "34", ["assignee"] = "Ana Ruiz" };
+            var source = new JObject { ["title"] = "Muro contra conducto", ["elem_a"] = "12", ["elem_b"] = "34", ["assignee"] = "Ana Ruiz" };
             var created = await client.SaveAsync(RumBimIssuesClient.BuildSavePayload(source, 101, "Abierto", "Alta", "Pendiente", "", "choque", ""));
             Assert.True(created.Ok, created.Message);
 

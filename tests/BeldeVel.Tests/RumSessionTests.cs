@@ -29,7 +29,7 @@ namespace BeldeVel.Tests
                 await RumSessionHttpClient.GetStringAsync(RumEndpoints.ProjectsUrl, login.CookieHeader));
             var project = Assert.Single(projects);
             Assert.Equal("P-101", project.ProjectCode);
-            Assert.Equal("Torre Norte", project.ProjectName);
+            Assert.Equal(("Torre Norte", "editor"), (project.ProjectName, project.ProjectRole));
         }
 
         [Fact]

@@ -35,7 +35,9 @@ namespace BeldeVel.Tests
         {
             doc = new Document();
             doc.ProjectInformation = doc.Add(new ProjectInfo());
-            doc.Add(new TextNoteType { Name = "2.5mm Arial" });
+            var text = new TextNoteType { Name = "2.5mm Arial" };
+            text.get_Parameter(BuiltInParameter.TEXT_SIZE).Set(2.5 / 304.8);
+            doc.Add(text);
             doc.Add(new FilledRegionType { Name = "Sólido" });
             doc.Add(new FillPatternElement { Name = "<Relleno sólido>", FillPattern = new FillPattern { IsSolidFill = true } });
             return new UIApplication(new Application()) { ActiveUIDocument = new UIDocument(doc) };
@@ -65,6 +67,13 @@ namespace BeldeVel.Tests
             Assert.True(RumSetupWorkflow.EnsureRumParametersImported(uiapp, log.Add));
             Assert.Equal(before, (File.ReadAllText(sharedFile), doc.ParameterBindings.Size));
             Assert.Contains("Parámetros RÜM ya sincronizados.", log);
+
+            // Offline, the import binds from the cached catalogue.
+            Environment.SetEnvironmentVariable("RUM_API_BASE_URL", "http://127.0.0.1:9");
+            var offline = OpenProject(out var offlineDoc);
+            var offlineWall = AddElement(offlineDoc, BuiltInCategory.OST_Walls);
+            Assert.True(RumSetupWorkflow.EnsureRumParametersImported(offline));
+            Assert.NotNull(offlineWall.LookupParameter("RUM_Code"));
         }
 
         [Fact]
@@ -72,12 +81,15 @@ namespace BeldeVel.Tests
         {
             var uiapp = OpenProject(out var doc);
             var wall = AddElement(doc, BuiltInCategory.OST_Walls);
+            var terminal = AddElement(doc, BuiltInCategory.OST_DuctTerminal);
             Assert.True(RumSetupWorkflow.EnsureRumParametersImported(uiapp, forceRefreshCatalog: true));
 
             var rows = new ProjectParameterService(uiapp).GetProjectParametersInventory();
             var code = rows.Single(r => r.Name == "RUM_Code");
             Assert.Equal(("IdentityData", "Text", "Instance", true, "Doors, Walls"), (code.Group, code.DataType, code.BindingKind, code.IsShared, code.Categories));
             Assert.Equal(wall.Id, Assert.Single(ProjectParameterUtils.FindElementsWithParameter(doc, code.Definition, 10)));
+            var airFlow = rows.Single(r => r.Name == "RUM_HVAC_AirFlow").Definition;
+            Assert.Equal(terminal.Id, Assert.Single(ProjectParameterUtils.FindElementsWithParameter(doc, airFlow, 10)));
 
             var windows = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Windows);
             using (var t = new Transaction(doc, "rebind"))
@@ -85,17 +97,18 @@ namespace BeldeVel.Tests
                 t.Start();
                 ProjectParameterUtils.RebindCategories(doc, code.Definition, new[] { windows }, replace: false);
                 ProjectParameterUtils.RebindCategories(doc, rows.Single(r => r.Name == "RUM_FireRating").Definition, new[] { windows }, replace: true);
-                Assert.True(ProjectParameterUtils.RemoveBinding(doc, rows.Single(r => r.Name == "RUM_HVAC_AirFlow").Definition));
+                Assert.True(ProjectParameterUtils.RemoveBinding(doc, airFlow));
                 t.Commit();
             }
 
             rows = new ProjectParameterService(uiapp).GetProjectParametersInventory();
             Assert.Equal(new[] { ("RUM_Code", "Doors, Walls, Windows", "Instance"), ("RUM_FireRating", "Windows", "Type") },
                 rows.Select(r => (r.Name, r.Categories, r.BindingKind)));
+            Assert.Empty(ProjectParameterUtils.FindElementsWithParameter(doc, airFlow, 10));
         }
 
         [Fact]
-        public void Start_with_rum_binds_the_rum_parameters_and_creates_the_onboarding_sheet_once()
+        public void Start_with_rum_binds_the_rum_parameters_and_creates_the_onboarding_sheet_once_also_in_a_second_project()
         {
             var uiapp = OpenProject(out var doc);
             var log = new List<string>();
@@ -112,6 +125,12 @@ namespace BeldeVel.Tests
             RumSetupWorkflow.StartWithRum(uiapp);
             Assert.Single(doc.Elements.OfType<ViewSheet>());
             Assert.Single(doc.Elements.OfType<TextNote>());
+            var large = doc.Elements.OfType<TextNoteType>().Single(t => t.Name == "RÜM - Onboarding Large");
+            Assert.Equal(2.5 * 1.35 / 304.8, large.get_Parameter(BuiltInParameter.TEXT_SIZE).AsDouble(), 9);
+
+            // A second project reads back the shared parameter file the first one wrote; only its save is missing.
+            RumSetupWorkflow.StartWithRum(OpenProject(out var secondDoc));
+            Assert.Equal(new[] { "El proyecto no está guardado." }, RumPreflightService.Run(secondDoc).Select(i => i.Message));
         }
 
         [Fact]

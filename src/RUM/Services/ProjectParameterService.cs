@@ -68,7 +68,8 @@ namespace RUM.Services
         /// <summary>Ids of the elements (instances and types) that carry the parameter, at most maxIds.</summary>
         public static List<ElementId> FindElementsWithParameter(Document doc, Definition definition, int maxIds)
         {
-            return new FilteredElementCollector(doc).OfClass(typeof(Element))
+            return new FilteredElementCollector(doc).WhereElementIsNotElementType()
+                .Concat(new FilteredElementCollector(doc).WhereElementIsElementType())
                 .Where(e => e.get_Parameter(definition) != null)
                 .Select(e => e.Id)
                 .Take(maxIds)
