@@ -131,7 +131,7 @@ class Handler(BaseHTTPRequestHandler):
             if url.path == "/api/rum_plugin_dropbox_upload.php" and method == "POST":
                 path = os.path.normpath("/" + fields.get("dropbox_path", "").strip("/"))
                 folder, filename = os.path.split(path)
-                if folder == "/" and not filename or not files:
+                if not filename or not files:
                     return self.reply(400, {"ok": False, "message": "Faltan dropbox_path o el archivo."})
                 _, _, data = files[0]
                 target_dir = os.path.join(dropbox_root, folder.lstrip("/"))
