@@ -52,12 +52,14 @@ namespace BeldeVel
         /// </summary>
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            // `step`, `geomTracePath` and `ui` are declared outside the try block so the outer
-            // catch can still report the stage name, point to the trace file and close the
-            // progress window.
+            // `step`, `geomTracePath`, `ui` and the geometry writer are declared outside the try
+            // block so the outer catch can still report the stage name, point to the trace file,
+            // close the progress window and close and delete a partial geometry file.
             string step = "init";
             string geomTracePath = null;
             UI.ExportModelWindow ui = null;
+            string geometryPath = null;
+            RumGeometryGzipStreamWriter geometryGzipWriter = null;
             try
             {
                 // The WPF application object must exist before any of the add-in's windows are
@@ -181,7 +183,8 @@ namespace BeldeVel
                 step = "collect_elements";
                 // Only instances are collected, not types. Below, view-specific elements are
                 // dropped without being counted. Elements rejected by ShouldSkipElement add to
-                // `skippedCount`, and `seenIds` drops any repeated id.
+                // `skippedCount` and are marked seen, so AppendHostInserts does not count them
+                // again; `seenIds` drops any repeated id.
                 FilteredElementCollector collector = new FilteredElementCollector(doc)
                     .WhereElementIsNotElementType();
 
@@ -196,6 +199,7 @@ namespace BeldeVel
                         continue;
                     if (ShouldSkipElement(e))
                     {
+                        seenIds.Add(e.Id);
                         skippedCount++;
                         continue;
                     }
@@ -274,14 +278,14 @@ namespace BeldeVel
                 // The same prefix and timestamp name the geometry, metadata, trace and sheet
                 // files, so they stay together as one set in the folder.
                 string baseName = BuildExportFilePrefix(doc, tsExp);
-                string geometryPath = Path.Combine(folder, baseName + "_Geometry.json.gz");
+                geometryPath = Path.Combine(folder, baseName + "_Geometry.json.gz");
                 metadataSw.Stop();
 
                 step = "geometry_loop";
                 // The writer is opened before the loop because each element's geometry is written
                 // as soon as it is built, not held in memory. On cancellation it is disposed and
                 // its file deleted.
-                RumGeometryGzipStreamWriter geometryGzipWriter = new RumGeometryGzipStreamWriter(
+                geometryGzipWriter = new RumGeometryGzipStreamWriter(
                     geometryPath,
                     jsonRum);
 
@@ -522,8 +526,9 @@ namespace BeldeVel
                     RemoveEmptyParameterValues(elemMeta.parameters);
 
                     // Metadata is stored before the geometry is built. If no meshes result, the
-                    // `meshes.Count == 0` branch removes the entry again, so the metadata does not
-                    // list an element with no geometry for that case.
+                    // `meshes.Count == 0` branch removes the entry again, as do the catch handlers
+                    // when the geometry throws, so the metadata does not list an element with no
+                    // geometry.
                     meta.by_element_id[idStr] = elemMeta;
 
                     bool isPlantingElement = IsPlantingElement(element);
@@ -554,10 +559,10 @@ namespace BeldeVel
                     bool isLightingFixtureHostElement = IsLightingFixtureHostElement(element);
                     bool useLightweightFamilyTessellationBudget = isMepEquipmentElement || isElectricalFixtureLightMeshElement;
                     Options geometryOptionsForElement = geometryOptions;
-                    // Retrying in fine detail and with solids defaults to on only for the Fast
-                    // preset. Topography always retries from Coarse. Lighting and lightweight MEP
-                    // families skip the retry unless the preset is Fast or
-                    // ShouldRetryGeometryInFineDetail allows it.
+                    // The flag reaches ResolveElementGeometryForExport as skipFineDetailRetries:
+                    // the Fast preset and topography skip the Fine-detail retries, and lighting and
+                    // lightweight MEP families skip them also where
+                    // ShouldRetryGeometryInFineDetail does not allow them.
                     bool retryFineAndSolidsForElement = geometryCoarse;
                     bool useLightweightPlumbingFixturePreset = isPlumbingFixtureElement
                         && options.PlumbingLightweightMesh
@@ -898,12 +903,14 @@ namespace BeldeVel
                     catch (Exception ex) when (IsSpecificViewException(ex))
                     {
                         exportedThisElement = false;
+                        meta.by_element_id?.Remove(idInt.ToString(CultureInfo.InvariantCulture));
                         skippedBySpecificViewCount++;
                         noGeometryCount++;
                     }
                     catch (Exception ex)
                     {
                         exportedThisElement = false;
+                        meta.by_element_id?.Remove(idInt.ToString(CultureInfo.InvariantCulture));
                         string msgEx = ex.Message ?? string.Empty;
                         // Long messages are cut to 217 characters plus "..." for 220 in total. A
                         // 500-character message therefore shows its first 217 characters.
@@ -944,9 +951,11 @@ namespace BeldeVel
                     }
 
                     // The limit is checked after the work has completed, so a slow but successful
-                    // element (not a Floor) is discarded. Its metadata is removed, it is counted
-                    // as having no geometry, and `continue` skips the write.
+                    // element (not a Floor) with geometry is discarded. Its metadata is removed, it
+                    // is counted as having no geometry, and `continue` skips the write. One without
+                    // meshes was counted already and may be listed as slow below.
                     if (exportedThisElement
+                        && geomElem != null
                         && elementGeometryStopwatch.Elapsed.TotalSeconds > elementOmittedAfterSeconds
                         && !(element is Floor))
                     {
@@ -1268,6 +1277,12 @@ namespace BeldeVel
                 // happened.
                 message = $"[{step}] {ex.Message}";
                 ui?.SafeClose();
+                // The writer is still open only when the geometry loop did not finish.
+                if (geometryGzipWriter != null)
+                {
+                    geometryGzipWriter.Dispose();
+                    TryDeleteFileQuiet(geometryPath);
+                }
                 string geomHang = string.IsNullOrEmpty(geomTracePath)
                     ? string.Empty
                     : ("\n\nTraza geometría (último elemento en curso si el fallo fue en Paso 2/3): " + geomTracePath);

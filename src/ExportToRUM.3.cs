@@ -220,7 +220,8 @@ namespace BeldeVel
                 var sourceFile = GetSourceFileName(linkedDoc);
 
                 // Linked elements go through the same view-specific and filter checks as inserts,
-                // and skipped ones are added to the same counter that host inserts use.
+                // and skipped ones are added to the same counter that host inserts use and marked
+                // seen, so they are not counted again as inserts.
                 var linkedIds = new HashSet<ElementId>();
                 var linkedElements = new List<Element>();
                 foreach (var candidate in new FilteredElementCollector(linkedDoc).WhereElementIsNotElementType())
@@ -232,6 +233,7 @@ namespace BeldeVel
 
                     if (ShouldSkipElement(candidate))
                     {
+                        linkedIds.Add(candidate.Id);
                         skippedByFilterCount++;
                         continue;
                     }
@@ -283,8 +285,9 @@ namespace BeldeVel
             }
 
             // The comparer only separates topography from everything else, so it returns 0 for any
-            // two items in the same group and 1 or -1 to put topography last.
-            list.Sort((a, b) =>
+            // two items in the same group and 1 or -1 to put topography last. OrderBy is a stable
+            // sort, so each group keeps its order (host first, then each link).
+            var sorted = list.OrderBy(item => item, Comparer<ExportGeometryWorkItem>.Create((a, b) =>
             {
                 // Items that are null or have no element count as non-topography.
                 var aTopo = a?.Element != null && IsTopographyElement(a.Element);
@@ -295,7 +298,9 @@ namespace BeldeVel
                 }
 
                 return aTopo ? 1 : -1;
-            });
+            })).ToList();
+            list.Clear();
+            list.AddRange(sorted);
         }
 
         /// <summary>

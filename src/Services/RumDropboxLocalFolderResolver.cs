@@ -102,9 +102,11 @@ namespace BeldeVel.Services
             {
                 var full = NormalizeDropboxPath(ctx);
                 if (string.IsNullOrEmpty(full)) continue;
-                // Only context paths that start with the linked root, ignoring case, are used.
+                // Only context paths at or under the linked root, ignoring case, are used; a
+                // sibling such as "/Clients/AB" is not under "/Clients/A".
                 if (full.Length < root.Length) continue;
                 if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;
+                if (full.Length > root.Length && root != "/" && full[root.Length] != '/') continue;
 
                 // Example: root "/Clients/A" and context "/Clients/A/Sheets/Out" give tail
                 // "Sheets/Out" and segments ["Sheets","Out"]. A context equal to the root gives no

@@ -1,7 +1,7 @@
 /*
  * Measures how dense a family document's geometry is and turns that into upload warnings.
- * AnalyzeFamilyDocumentGeometry triangulates the fine-detail geometry of each family type and
- * keeps the largest total in a GeometryStats. BuildRumConflictMessages then checks that total and
+ * AnalyzeFamilyDocumentGeometry triangulates the fine-detail geometry of each nested family type
+ * and of the family's own elements, and keeps the largest total in a GeometryStats. BuildRumConflictMessages then checks that total and
  * a file size against fixed limits, using FormatTriangleLabel for the count it shows. The class
  * keeps no state, so the methods can be called in any order.
  */
@@ -61,6 +61,22 @@ namespace BeldeVel.Services
                     // Algunas familias sin geometría en vista: ignorar.
                 }
             }
+
+            // The family's own elements make up the geometry of its current type; the symbols
+            // above are those of nested families only.
+            int own = 0;
+            foreach (Element e in new FilteredElementCollector(famDoc).WhereElementIsNotElementType())
+            {
+                try
+                {
+                    own += CountTriangles(e.get_Geometry(geoOpts));
+                }
+                catch
+                {
+                }
+            }
+            if (own > max)
+                max = own;
 
             stats.MaxTrianglesInAnyType = max;
             return stats;

@@ -181,6 +181,8 @@ namespace BeldeVel.Services
                             var entryName = !string.IsNullOrWhiteSpace(lvl.FileName)
                                 ? lvl.FileName!
                                 : "RUM_FloorPlan_" + svgWritten + ".svg";
+                            // Both manifests read the level's file name, so it names the entry.
+                            lvl.FileName = entryName;
                             var entry = zip.CreateEntry(entryName);
                             using (var writer = new StreamWriter(entry.Open(), System.Text.Encoding.UTF8))
                                 writer.Write(lvl.SvgContent!);
@@ -356,6 +358,10 @@ namespace BeldeVel.Services
 
             var ids = new List<ElementId> { sheet.Id };
             var opts = CreateVectorPdfOptions(baseName);
+            // A file of this name from an earlier run is deleted first, so it cannot pass for
+            // this run's output.
+            if (File.Exists(expectedPath))
+                File.Delete(expectedPath);
             bool docOk;
             try
             {
@@ -369,8 +375,8 @@ namespace BeldeVel.Services
                 return false;
             }
 
-            // Files are matched by name only, so a file with this name left over from an earlier
-            // run also counts as this sheet's output.
+            // Files are matched by name only; the earlier run's file of this name was deleted
+            // above.
             if (File.Exists(expectedPath))
             {
                 actualPath = expectedPath;

@@ -5,7 +5,7 @@
  * most toggles call, and it also re-runs the destination-panel, saved-folder and API-upload
  * refreshes. The shared state _rumDropboxFolderMatch is set only by the project-folder button,
  * after a server status query and a local folder lookup, and other ways of choosing the sheets
- * folder clear it; API upload stays disabled while it is empty.
+ * folder, or typing another path, clear it; API upload stays disabled while it is empty.
  */
 using System;
 using System.Collections.Generic;
@@ -88,8 +88,17 @@ namespace BeldeVel.UI
             RefreshSheetsDestinationPanelVisibility();
             RefreshSavedDropboxHint();
             // Editing the custom path by hand re-evaluates whether the remember option can be
-            // ticked.
-            SheetsCustomFolderText.TextChanged += (_, _) => RefreshRememberDropboxEnabled();
+            // ticked, and a path other than the project folder's drops its match.
+            SheetsCustomFolderText.TextChanged += (_, _) =>
+            {
+                if (_rumDropboxFolderMatch != null
+                    && !string.Equals(SheetsCustomFolderText.Text, _rumDropboxFolderMatch.LocalPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    _rumDropboxFolderMatch = null;
+                    RefreshDropboxApiUploadState();
+                }
+                RefreshRememberDropboxEnabled();
+            };
             SheetsDiskDest_Checked(null, null);
             RefreshDropboxApiUploadState();
         }

@@ -35,12 +35,16 @@ namespace BeldeVel.Tests
             nested.Objects.Add(new Mesh { NumTriangles = 600000 });
             LoadFamily(project, "Fachada", new GeometryInstance { Geometry = nested });
             LoadFamily(project, "Sistema").IsEditable = false;
+            // A family drawn in its own document, with no nested families.
+            var mesa = LoadFamily(project, "Mesa").FamilyDocument.Add(new Element { Geometry = new GeometryElement() });
+            mesa.Geometry.Objects.Add(SolidOf(6));
 
             var lines = CmdFamilyTools.ScanLoadedFamilies(project);
 
-            Assert.Equal(2, lines.Count);
+            Assert.Equal(3, lines.Count);
             Assert.Equal("Ventana: ~12 Δ", lines[0]);
             Assert.StartsWith("Fachada: ~600k Δ\n  Geometría muy densa en un tipo de familia (>~600k Δ)", lines[1]);
+            Assert.Equal("Mesa: ~6 Δ", lines[2]);
         }
     }
 }
