@@ -440,11 +440,11 @@ namespace BeldeVel
                 TxtLoadState.Text = "Guardado en plataforma (#" + saved.Id + ").";
                 await LoadIssuesAsync().ConfigureAwait(true);
                 // Prefers the id returned by the save. If that is 0 or less, it falls back to the
-                // original issue's id; for example, saved.Id 0 with source id "17" reselects row
-                // "17".
+                // original issue's id, read from the payload because the reload has cleared the
+                // selection; for example, saved.Id 0 with source id "17" reselects row "17".
                 var selectId = saved.Id > 0
                     ? saved.Id.ToString(CultureInfo.InvariantCulture)
-                    : (_selectedSource.Value<string>("id") ?? string.Empty);
+                    : (payload.Value<string>("id") ?? string.Empty);
                 if (!string.IsNullOrWhiteSpace(selectId))
                 {
                     // Reselects only if the reloaded rows still contain that id, then scrolls it

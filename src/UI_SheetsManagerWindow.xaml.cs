@@ -348,10 +348,10 @@ namespace BeldeVel
                 // which rows it changes.
                 RunOnRevitApi(_ => SheetsApplyEngine.ApplyRenumberAndRename(_doc, Rows.ToList()));
 
-                StatusText = T("Cambios aplicados correctamente (número y nombre).", "Changes applied (number and name).");
                 // Reloading reads the values back from the model, so the grid shows what was
-                // actually stored.
+                // actually stored. The result is set after it so it replaces the load message.
                 ReloadSheets();
+                StatusText = T("Cambios aplicados correctamente (número y nombre).", "Changes applied (number and name).");
                 RevitWindowHelper.BringToFront(this);
             }
             catch (Exception ex)
@@ -397,12 +397,12 @@ namespace BeldeVel
                     deleted = SheetsApplyEngine.DeleteSheets(_doc, sel.Select(r => r.Sheet!).ToList());
                 });
 
+                ReloadSheets();
                 // Reports the engine's own count, which can be lower than sel.Count. Zero produces
-                // the failure message.
+                // the failure message. Set after the reload so it replaces the load message.
                 StatusText = deleted > 0
                     ? T($"Eliminados {deleted} planos.", $"Deleted {deleted} sheets.")
                     : T("No se pudo eliminar ningún plano.", "Could not delete any sheet.");
-                ReloadSheets();
                 RevitWindowHelper.BringToFront(this);
             }
             catch (Exception ex)

@@ -439,9 +439,10 @@ namespace BeldeVel.Services
 
         /// <summary>
         /// Merges entries that share a key (case ignored) into the first one seen, changing that
-        /// object; later applies_to text is appended after a comma unless it already occurs as a
-        /// substring, and other fields of later entries are dropped. Example: Walls, then Doors,
-        /// then Walls gives "Walls,Doors".
+        /// object; later applies_to text is appended after a comma unless it already is one of the
+        /// comma-separated entries, and other fields of later entries are dropped. Example: Walls,
+        /// then Doors, then Walls gives "Walls,Doors"; Structural Columns, then Columns gives
+        /// "Structural Columns,Columns".
         /// </summary>
         private static List<RumParameterDto> ConsolidateByParamKey(List<RumParameterDto> all)
         {
@@ -457,7 +458,7 @@ namespace BeldeVel.Services
                 if (!string.IsNullOrWhiteSpace(p.applies_to))
                 {
                     var existing = map[p.param_key].applies_to ?? "";
-                    if (!existing.Contains(p.applies_to))
+                    if (!existing.Split(',').Contains(p.applies_to))
                         map[p.param_key].applies_to = existing + "," + p.applies_to;
                 }
             }

@@ -103,6 +103,9 @@ namespace BeldeVel.Services
         {
             // Only the first present key of success, ok and status is inspected.
             // {"success":true,"status":"error"} is therefore not an error, because success wins.
+            // A plain array holds no such keys.
+            if (token is JArray)
+                return false;
             var success = token?["success"] ?? token?["ok"] ?? token?["status"];
             if (success == null)
                 return false;

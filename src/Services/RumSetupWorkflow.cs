@@ -907,16 +907,21 @@ namespace BeldeVel.Services
 
             try
             {
-                // The old binding is erased first so the new instance binding takes its place; if
-                // erasing fails, Insert falling back to ReInsert still overwrites it.
+                // The old binding is reinserted in place with the new categories, so the values
+                // already set on its categories stay; only if that fails is it erased. Insert
+                // falling back to ReInsert then still overwrites it.
                 using (var tx = new Transaction(doc, "RÜM | Bind RUM_Publish"))
                 {
                     tx.Start();
 
-                    // Eliminar binding anterior si existe
+                    // Crear binding nuevo con Planos
+                    var binding = uiapp.Application.Create.NewInstanceBinding(categories);
+
+                    // Eliminar binding anterior si existe y no se puede reinsertar
                     if (TryFindParameterBinding(doc, RumPublishParamKey, out var existingDef, out _) && existingDef != null)
                     {
-                        if (doc.ParameterBindings.Contains(existingDef))
+                        if (doc.ParameterBindings.Contains(existingDef)
+                            && !doc.ParameterBindings.ReInsert(existingDef, binding, GroupTypeId.IdentityData))
                         {
                             try
                             {
@@ -931,8 +936,6 @@ namespace BeldeVel.Services
                         }
                     }
 
-                    // Crear binding nuevo con Planos
-                    var binding = uiapp.Application.Create.NewInstanceBinding(categories);
                     // Insert returns false while the definition is still bound, and ReInsert then
                     // replaces its categories.
                     if (!doc.ParameterBindings.Insert(definition, binding, GroupTypeId.IdentityData))

@@ -265,6 +265,11 @@ namespace BeldeVel.Services
             {
                 tx.Start();
 
+                // Each target view first takes its unique id as a name, so a proposal may be the
+                // current name of another selected view that is renamed later in the loop.
+                foreach (ViewRow row in apply)
+                    row.View.Name = row.View.UniqueId;
+
                 foreach (ViewRow row in apply)
                 {
                     // Proposals are trimmed here, so " Plan 1 " is written as "Plan 1".
@@ -417,7 +422,8 @@ namespace BeldeVel.Services
 
                 foreach (View view in views)
                 {
-                    if (view == null) continue;
+                    // A dependent view deleted with its parent earlier in the loop is no longer valid.
+                    if (view == null || !view.IsValidObject) continue;
                     // The active view is always skipped, matched by id.
                     if (view.Id == activeViewId) continue;
 

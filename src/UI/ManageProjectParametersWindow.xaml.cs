@@ -162,7 +162,7 @@ namespace BeldeVel.UI
 
             if (string.IsNullOrWhiteSpace(text)) return;
             Clipboard.SetText(text);
-            TaskDialog.Show("RÜM", $"Copiados {rows.Count} nombre(s) al portapapeles.");
+            TaskDialog.Show("RÜM", $"Copiados {rows.Count(x => !string.IsNullOrWhiteSpace(x.Name))} nombre(s) al portapapeles.");
             // Raises this window again once the Revit dialog has closed.
             RevitWindowHelper.BringToFront(this);
         }

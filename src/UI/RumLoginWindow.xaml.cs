@@ -349,8 +349,8 @@ namespace BeldeVel.UI
 
         /// <summary>
         /// Returns the raw user JSON, or null when there is no sign-in from this window, no stored
-        /// cookie, or any request failure; TryParseAuthenticatedUser turns null into a failed
-        /// validation.
+        /// cookie, or the server refuses the session; TryParseAuthenticatedUser turns null into a
+        /// failed validation. Other request failures reach the caller, which reports them.
         /// </summary>
         private async Task<string> FetchMeJsonAsync()
         {
@@ -363,7 +363,8 @@ namespace BeldeVel.UI
             {
                 return await RumSessionHttpClient.GetStringAsync(RumEndpoints.MeUrl, cookie).ConfigureAwait(false);
             }
-            catch
+            catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized
+                                                  || ex.StatusCode == System.Net.HttpStatusCode.Forbidden)
             {
                 return null;
             }
@@ -372,7 +373,7 @@ namespace BeldeVel.UI
         /// <summary>
         /// Same guards as FetchMeJsonAsync, but for the project list. A null result reaches
         /// ParseProjects, and LoadProjectsAsync reports no projects when that yields an empty
-        /// array.
+        /// array; other request failures reach the caller of LoadProjectsAsync.
         /// </summary>
         private async Task<string> FetchProjectsJsonAsync()
         {
@@ -385,7 +386,8 @@ namespace BeldeVel.UI
             {
                 return await RumSessionHttpClient.GetStringAsync(RumEndpoints.ProjectsUrl, cookie).ConfigureAwait(false);
             }
-            catch
+            catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized
+                                                  || ex.StatusCode == System.Net.HttpStatusCode.Forbidden)
             {
                 return null;
             }
@@ -647,11 +649,6 @@ namespace BeldeVel.UI
                     return;
                 }
 
-                // A role from the selected project, when present, replaces the account role
-                // returned with the user.
-                if (SelectedProject != null && !string.IsNullOrWhiteSpace(SelectedProject.ProjectRole))
-                    user.Role = SelectedProject.ProjectRole;
-
                 AuthenticatedUser = user;
                 // Projects are fetched here only when no list is bound; LoadProjectsAsync then
                 // selects the first one.
@@ -663,6 +660,11 @@ namespace BeldeVel.UI
                     StatusText.Text = T("Debes seleccionar un proyecto para continuar con Ü Assistant.", "You must select a project to continue with Ü Assistant.");
                     return;
                 }
+
+                // A role from the selected project, when present, replaces the account role
+                // returned with the user; it is read once the project list is loaded.
+                if (SelectedProject != null && !string.IsNullOrWhiteSpace(SelectedProject.ProjectRole))
+                    user.Role = SelectedProject.ProjectRole;
 
                 // The user and project are published before anything else is stored, and only once
                 // both are known.

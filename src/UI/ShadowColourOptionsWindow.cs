@@ -76,9 +76,10 @@ namespace BeldeVel.UI
                 return false;
             }
 
-            // Tries the exact pattern first, then free parsing in the current culture, then in the
-            // invariant culture; whichever succeeds supplies the time.
-            if (!TimeSpan.TryParseExact(timeText, @"HH\:mm", System.Globalization.CultureInfo.InvariantCulture, out var time) &&
+            // Tries the exact patterns first (hours and minutes, or an hour alone, so "7" is 07:00),
+            // then free parsing in the current culture, then in the invariant culture; whichever
+            // succeeds supplies the time.
+            if (!TimeSpan.TryParseExact(timeText, new[] { @"h\:mm", "%h" }, System.Globalization.CultureInfo.InvariantCulture, out var time) &&
                 !TimeSpan.TryParse(timeText, System.Globalization.CultureInfo.CurrentCulture, out time) &&
                 !TimeSpan.TryParse(timeText, System.Globalization.CultureInfo.InvariantCulture, out time))
             {

@@ -191,8 +191,8 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
 
         /// <summary>
         /// The flag is set before awaiting and cleared in finally, so a thrown check does not leave
-        /// auto-advance switched off. NextButton calls HandleLoginAsync directly, without this
-        /// flag.
+        /// auto-advance switched off. NextButton on step 1 goes through here too, so the
+        /// navigations of its check do not start a second one.
         /// </summary>
         private async Task TryAutoAdvanceLoginAsyncInternal()
         {
@@ -209,9 +209,10 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
 
         /// <summary>
         /// Turns the NavigationCompleted event into an awaitable task. The handler is attached
-        /// before Source is set so the completion cannot be missed. It detaches on the first
-        /// completion it sees, and IsSuccess is not checked, so a failed navigation also resumes
-        /// the caller. There is no timeout.
+        /// before the navigation starts so the completion cannot be missed; navigating to the
+        /// address already shown loads it again, so a reload also completes. It detaches on the
+        /// first completion it sees, and IsSuccess is not checked, so a failed navigation also
+        /// resumes the caller. There is no timeout.
         /// </summary>
         private async Task NavigateAsync(string url)
         {
@@ -224,7 +225,7 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
             };
 
             RumBrowser.NavigationCompleted += handler;
-            RumBrowser.Source = new Uri(url);
+            RumBrowser.CoreWebView2.Navigate(url);
             await tcs.Task;
         }
 
@@ -272,7 +273,7 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
         {
             if (_step == 1)
             {
-                await HandleLoginAsync();
+                await TryAutoAdvanceLoginAsyncInternal();
             }
             else if (_step == 2)
             {
@@ -685,6 +686,7 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
         private static bool IsError(JToken token)
         {
             if (token == null) return true;
+            if (token is JArray) return false;
             var successToken = token["success"] ?? token["ok"] ?? token["status"];
             if (successToken != null)
             {

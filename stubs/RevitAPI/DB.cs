@@ -60,12 +60,17 @@ namespace Autodesk.Revit.DB
 
         public bool Close(bool saveModified) => true;
 
+        /// <summary>A deleted element is no longer valid; deleting a view deletes its dependent views too.</summary>
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             RequireTransaction();
-            if (!_elements.Remove(elementId.Value))
+            if (!_elements.Remove(elementId.Value, out var element))
                 throw new ArgumentException("The element does not exist in the document.");
-            return new List<ElementId> { elementId };
+            element.IsValidObject = false;
+            var deleted = new List<ElementId> { elementId };
+            foreach (var dependent in _elements.Values.OfType<View>().Where(v => v.PrimaryViewId == elementId).ToList())
+                deleted.AddRange(Delete(dependent.Id));
+            return deleted;
         }
 
         internal void RequireTransaction()
@@ -81,7 +86,10 @@ namespace Autodesk.Revit.DB
     public partial class Element
     {
         public Document Document { get; internal set; }
-        public ElementId Id { get; internal set; }
+        private ElementId _id;
+        /// <summary>Reading the id of a deleted element throws, as in Revit.</summary>
+        public ElementId Id { get => IsValidObject ? _id : throw new InvalidOperationException("The element has been deleted."); internal set => _id = value; }
+        public bool IsValidObject { get; internal set; } = true;
         public virtual string Name { get; set; } = "";
         public string UniqueId { get; set; } = Guid.NewGuid().ToString();
         public Category Category { get; set; }
@@ -704,6 +712,21 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        /// <summary>The view a dependent view was duplicated from, else null.</summary>
+        internal ElementId PrimaryViewId { get; set; }
+
+        /// <summary>Renaming a view to the name of another view of its document (sheets aside) throws, as in Revit.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && !(this is ViewSheet) && Document.Elements.OfType<View>()
+                        .Any(v => v != this && !(v is ViewSheet) && string.Equals(v.Name, value, StringComparison.OrdinalIgnoreCase)))
+                    throw new ArgumentException("The name \"" + value + "\" is already in use.");
+                base.Name = value;
+            }
+        }
 
         /// <summary>Templates and sheets are not duplicated; only plans, sections and elevations take dependents.</summary>
         public bool CanViewBeDuplicated(ViewDuplicateOption option) =>
@@ -721,6 +744,7 @@ namespace Autodesk.Revit.DB
             while (Document.Elements.OfType<View>().Any(v => v.Name == Name + " Copy " + n))
                 n++;
             copy.Name = Name + " Copy " + n;
+            copy.PrimaryViewId = option == ViewDuplicateOption.AsDependent ? Id : null;
             Document.Add(copy);
             if (option == ViewDuplicateOption.WithDetailing)
                 ElementTransformUtils.CopyElements(this, Document.Elements.Where(e => e.OwnerViewId.Equals(Id)).Select(e => e.Id).ToList(), copy, Transform.Identity, new CopyPasteOptions());

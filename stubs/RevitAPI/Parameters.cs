@@ -242,6 +242,9 @@ namespace Autodesk.Revit.DB
         public int Erase(Definition key)
         {
             _document.RequireTransaction();
+            // As in Revit, the values of the parameter go with its binding.
+            foreach (var element in _document.Elements)
+                element.ForgetParameter(key.Name);
             return Entries.RemoveAll(e => e.Definition.Name == key.Name);
         }
 
@@ -334,6 +337,8 @@ namespace Autodesk.Revit.DB
         };
 
         public Parameter get_Parameter(Definition definition) => LookupParameter(definition.Name);
+
+        internal void ForgetParameter(string name) => _parameters.Remove(name);
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
         {

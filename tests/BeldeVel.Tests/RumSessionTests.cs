@@ -33,6 +33,13 @@ namespace BeldeVel.Tests
         }
 
         [Fact]
+        public void A_project_list_sent_as_a_plain_array_is_read()
+        {
+            var project = Assert.Single(RumProjectJsonParser.ParseProjects("[{\"project_id\":5,\"project_code\":\"P-5\"}]"));
+            Assert.Equal(("5", "P-5"), (project.ProjectId, project.ProjectCode));
+        }
+
+        [Fact]
         public async Task Wrong_password_gives_the_server_message()
         {
             var login = await RumSessionHttpClient.PostPasswordLoginAsync("ana@example.com", "nope");

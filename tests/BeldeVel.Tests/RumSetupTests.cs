@@ -77,6 +77,45 @@ namespace BeldeVel.Tests
         }
 
         [Fact]
+        public void Catalogue_entries_sharing_a_key_bind_every_category_they_name()
+        {
+            // The catalogue, read from a fresh cache, lists the key once per category.
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_config, "RUM")).FullName, "rum_params_cache.json"),
+                "{\"parameters\":[{\"param_key\":\"RUM_Code\",\"is_instance\":true,\"applies_to\":\"Structural Columns\"}," +
+                "{\"param_key\":\"RUM_Code\",\"is_instance\":true,\"applies_to\":\"Columns\"}]}");
+            var uiapp = OpenProject(out var doc);
+            var column = AddElement(doc, BuiltInCategory.OST_Columns);
+
+            Assert.True(RumSetupWorkflow.EnsureRumParametersImported(uiapp));
+            Assert.NotNull(column.LookupParameter("RUM_Code"));
+            Assert.NotNull(AddElement(doc, BuiltInCategory.OST_StructuralColumns).LookupParameter("RUM_Code"));
+        }
+
+        [Fact]
+        public void Rum_publish_repair_adds_sheets_and_keeps_the_values_already_set()
+        {
+            var uiapp = OpenProject(out var doc);
+            var wall = AddElement(doc, BuiltInCategory.OST_Walls);
+            var sharedFile = Path.Combine(_config, "own_params.txt");
+            File.WriteAllText(sharedFile, "");
+            var publish = new DefinitionFile(sharedFile).Groups.Create("Own").Definitions
+                .Create(new ExternalDefinitionCreationOptions(RumSetupWorkflow.RumPublishParamKey, SpecTypeId.Boolean.YesNo));
+            using (var t = new Transaction(doc, "bind"))
+            {
+                t.Start();
+                var walls = new CategorySet();
+                walls.Insert(doc.Settings.Categories.get_Item(BuiltInCategory.OST_Walls));
+                doc.ParameterBindings.Insert(publish, new InstanceBinding(walls), GroupTypeId.IdentityData);
+                wall.LookupParameter(RumSetupWorkflow.RumPublishParamKey).Set(1);
+                t.Commit();
+            }
+
+            Assert.True(RumSetupWorkflow.EnsureRumPublishBinding(uiapp));
+            Assert.Equal(1, wall.LookupParameter(RumSetupWorkflow.RumPublishParamKey).AsInteger());
+            Assert.NotNull(AddElement(doc, BuiltInCategory.OST_Sheets).LookupParameter(RumSetupWorkflow.RumPublishParamKey));
+        }
+
+        [Fact]
         public void Inventory_lists_bound_parameters_and_rebinding_and_removal_change_the_bindings()
         {
             var uiapp = OpenProject(out var doc);

@@ -28,6 +28,12 @@ namespace BeldeVel.Tests
             Assert.Equal(new[] { "Plan 01", "", "Plan 02 (1)" }, rows.Select(r => r.ProposedName));
             Assert.Equal(2, ViewsManagerService.ApplyProposedViewNames(doc, rows));
             Assert.Equal(new[] { "Plan 01", "Plan 02", "Plan 02 (1)" }, rows.Select(r => r.View.Name));
+
+            // Two selected views swap their names in one apply.
+            rows[1].Selected = true;
+            (rows[0].ProposedName, rows[1].ProposedName, rows[2].ProposedName) = ("Plan 02", "Plan 01", "");
+            Assert.Equal(2, ViewsManagerService.ApplyProposedViewNames(doc, rows));
+            Assert.Equal(new[] { "Plan 02", "Plan 01", "Plan 02 (1)" }, rows.Select(r => r.View.Name));
         }
 
         [Fact]
@@ -47,6 +53,12 @@ namespace BeldeVel.Tests
             var drafting = Assert.Single(doc.Elements.OfType<ViewDrafting>());
             Assert.Equal((1, "Nivel 1 - Drafting"), (converted.CreatedCount, drafting.Name));
             Assert.Equal("Nota", Assert.Single(doc.Elements, e => e.OwnerViewId == drafting.Id).Name);
+
+            // Deleting a view together with its dependents: they go with it.
+            var dependents = doc.Elements.OfType<View>().Where(v => v != plan && v != legend && v != drafting).ToList();
+            Assert.Equal(2, dependents.Count);
+            Assert.Equal(1, ViewsManagerService.DeleteViews(doc, dependents.Prepend(plan).ToList()));
+            Assert.Equal(new[] { legend, drafting }, doc.Elements.OfType<View>());
         }
     }
 }
