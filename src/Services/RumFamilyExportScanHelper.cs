@@ -1,9 +1,10 @@
 /*
  * Measures how dense a family document's geometry is and turns that into upload warnings.
  * AnalyzeFamilyDocumentGeometry triangulates the fine-detail geometry of each nested family type
- * and of the family's own elements, and keeps the largest total in a GeometryStats. BuildRumConflictMessages then checks that total and
- * a file size against fixed limits, using FormatTriangleLabel for the count it shows. The class
- * keeps no state, so the methods can be called in any order.
+ * and of the family's own elements, and keeps the largest total in a GeometryStats.
+ * BuildRumConflictMessages then checks that total and a file size against fixed limits, using
+ * FormatTriangleLabel for the count it shows. The class keeps no state, so the methods can be
+ * called in any order.
  */
 using System.Collections.Generic;
 using Autodesk.Revit.DB;

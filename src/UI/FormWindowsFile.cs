@@ -253,8 +253,8 @@ namespace BeldeVel.UI
         /// <summary>
         /// Builds an axis-aligned box whose centroid is center: the bottom rectangle is traced
         /// counter-clockwise at center.Z − sizeZ/2 as a closed loop (each line starts where the
-        /// previous ends), then extruded upward by sizeZ. The shell, centred at half the facade height,
-        /// therefore spans 0 to height in Z, as the louvers do.
+        /// previous ends), then extruded upward by sizeZ. The shell, centred at half the facade
+        /// height, therefore spans 0 to height in Z, as the louvers do.
         /// </summary>
         private static Solid CreateBox(double sizeX, double sizeY, double sizeZ, XYZ center)
         {
