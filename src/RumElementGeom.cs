@@ -2,7 +2,6 @@
  * Data shapes for exported geometry. An element id is paired with its meshes, and each mesh
  * carries either plain vertex, index and normal lists or a single rumBinaryV1 string.
  */
-using Autodesk.Revit.DB;
 using System.Collections.Generic;
 
 namespace BeldeVel

@@ -3,10 +3,6 @@
  * geometry records, serialized under these lowercase property names.
  */
 using System.Collections.Generic;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.IO.Compression;
-using Autodesk.Revit.DB;
 
 namespace BeldeVel
 {

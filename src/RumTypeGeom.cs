@@ -5,8 +5,6 @@
  * returns either one mesh that holds only the rumBinaryV1 string or one mesh that holds the plain
  * lists.
  */
-using BeldeVel;
-using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
 using System.Linq;

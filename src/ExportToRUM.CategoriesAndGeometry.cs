@@ -11,35 +11,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Xml.Linq;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows;
-using System.Windows.Threading;
-using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using ClosedXML.Excel;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using BeldeVel;
 using BeldeVel.Models;
 using BeldeVel.Services;
-using WinFormsMessageBox = System.Windows.Forms.MessageBox;
-using WinFormsMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using WinFormsMessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using WinFormsDialogResult = System.Windows.Forms.DialogResult;
-using IoFileStream = System.IO.FileStream;
-using IoStreamReader = System.IO.StreamReader;
 
 namespace BeldeVel
 {

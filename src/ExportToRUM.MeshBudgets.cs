@@ -13,11 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using BeldeVel.Services;
 using BeldeVel.Models;
-using System.Windows.Threading;
-using System.Windows.Controls;
-using System.Windows;
 
 namespace BeldeVel
 {

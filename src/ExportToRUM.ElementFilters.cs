@@ -9,15 +9,9 @@
  * except ShouldSkipElement is static, and none keeps state between calls.
  */
 using System;
-using System.Text.Json;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 
@@ -495,7 +489,7 @@ namespace BeldeVel
             // void word scan accepts.
             var haystack = string.Join(
                 " ",
-                new[] { category?.Name, ((Element)style).Name }
+                new[] { category?.Name, style.Name }
                     .Where(s => !string.IsNullOrWhiteSpace(s)));
             return IsVoidOpeningCategoryHaystack(haystack) || IsExportVoidOrHoleHaystack(haystack);
         }
@@ -562,7 +556,7 @@ namespace BeldeVel
             var parts = new List<string>(12)
             {
                 e.Category?.Name,
-                ((object)e).GetType().Name,
+                e.GetType().Name,
                 e.Name
             };
 
@@ -1315,7 +1309,7 @@ namespace BeldeVel
             }
 
             var categoryName = element.Category?.Name ?? string.Empty;
-            var typeName = ((object)element).GetType().Name ?? string.Empty;
+            var typeName = element.GetType().Name ?? string.Empty;
             // Broad tokens such as "Line" and "Lines" sit beside grids, sketches, split faces,
             // insulation lining and travel paths in this category-name list.
             if (ContainsAny(

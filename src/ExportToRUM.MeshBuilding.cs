@@ -1,17 +1,10 @@
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using System;
-using System.IO.Compression;
 using System.Net.Http;
-using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
 using System.Diagnostics;
-using System.Security;
-using System.Windows.Interop;
-using System.Security.Cryptography;
 using BeldeVel.Models;
 
 namespace BeldeVel

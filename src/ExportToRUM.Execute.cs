@@ -8,31 +8,20 @@
  * file is written only after the loop ends without cancellation. The instance fields for vertex
  * precision and large-model mode are set here and read by helper methods later in the run.
  */
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Selection;
-using ClosedXML.Excel;
-using Newtonsoft.Json;
 using BeldeVel.Models;
 using BeldeVel.Services.Export;
 using BeldeVel.UI;
 using System;
 using System.Diagnostics;
-using System.Collections.Concurrent;
-using System.Windows.Threading;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Windows;
 
 namespace BeldeVel
 {
@@ -541,7 +530,7 @@ namespace BeldeVel
                     // Only site terrain surfaces that are not Revit topography take the
                     // progressive topo merge path. This flag is later passed both to the mesh
                     // builder and to ProcessGeo.
-                    bool geometryLe64kTriangleBudget = isSiteTerrainSurface && !isTopographyElement;
+                    bool isSiteTerrainMesh = isSiteTerrainSurface && !isTopographyElement;
                     bool isWallLikeElement = element is Wall;
                     bool isCurtainWallElement = isWallLikeElement && IsCurtainWallElement(hostDoc, element);
                     bool isFloorElement = element is Floor;
@@ -653,7 +642,7 @@ namespace BeldeVel
                             ref meshTrianglesPerIterationForElement);
                     }
 
-                    if (geometryLe64kTriangleBudget)
+                    if (isSiteTerrainMesh)
                     {
                         ApplyTopographyMeshBudgets(
                             options.GeometryPreset,
@@ -811,7 +800,7 @@ namespace BeldeVel
                     }
                     else
                     {
-                        bool enableProgressiveTopoMergeForElement = geometryLe64kTriangleBudget;
+                        bool enableProgressiveTopoMergeForElement = isSiteTerrainMesh;
                         RumTypeGeom rumGeom = CreateRumTypeGeomForElementExport(
                             isPlumbingFixtureElement,
                             useLightweightFamilyTessellationBudget,
@@ -1283,10 +1272,10 @@ namespace BeldeVel
                     geometryGzipWriter.Dispose();
                     TryDeleteFileQuiet(geometryPath);
                 }
-                string geomHang = string.IsNullOrEmpty(geomTracePath)
+                string geometryTraceHint = string.IsNullOrEmpty(geomTracePath)
                     ? string.Empty
                     : ("\n\nTraza geometría (último elemento en curso si el fallo fue en Paso 2/3): " + geomTracePath);
-                TaskDialog.Show("RÜM | Herramientas", $"Error en exportación ({step}): {ex.Message}{geomHang}");
+                TaskDialog.Show("RÜM | Herramientas", $"Error en exportación ({step}): {ex.Message}{geometryTraceHint}");
                 return Result.Failed;
             }
         }

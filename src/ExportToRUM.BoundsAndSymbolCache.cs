@@ -10,29 +10,15 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Net.NetworkInformation;
-using System.Text.Encodings.Web;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Media;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ClosedXML.Excel;
-using Newtonsoft.Json;
-using RevitView = Autodesk.Revit.DB.View;
-using Transform = Autodesk.Revit.DB.Transform;
 using BeldeVel.Models;
 using BeldeVel.Services;
-using WinForms = System.Windows.Forms;
 
 namespace BeldeVel
 {
@@ -853,26 +839,26 @@ namespace BeldeVel
 
             bool plumbingFixture = IsPlumbingFixtureElement(e);
             bool lightFamilyMesh = IsMechanicalElectricalPlumbingEquipmentElement(e) || IsElectricalFixtureLightMeshElement(e) || IsLightingFixtureHostElement(e);
-            bool isTopositLocal = IsTopographyElement(e);
+            bool isTopography = IsTopographyElement(e);
             // No host-heavy detail and no time budget are used here, so the cached mesh does not
             // depend on per-instance conditions. The topography flag is passed as both the
             // topography mesh and the Revit topography element.
-            var bcGeom = CreateRumTypeGeomForElementExport(
+            var symbolTypeGeom = CreateRumTypeGeomForElementExport(
                 plumbingFixture,
                 lightFamilyMesh,
                 exportOptions,
                 maxFacesPerSolid,
                 maxTrianglesPerElement,
                 isFloorLikeHost: false,
-                isTopographyMesh: isTopositLocal,
+                isTopographyMesh: isTopography,
                 useHostHeavyLodMesh: false,
                 useProcessGeoTimeBudget: false,
-                isRevitTopographyElement: isTopositLocal);
-            bool isPlantLocal = IsPlantingElement(e);
+                isRevitTopographyElement: isTopography);
+            bool isPlanting = IsPlantingElement(e);
             // The identity transform keeps the result in symbol coordinates, so one mesh can be
             // placed for every instance.
-            ProcessGeo(doc, symbolGeom, bcGeom, Transform.Identity, isTopositLocal, isPlantLocal, (plumbingFixture && exportOptions.PlumbingLightweightMesh) || lightFamilyMesh, e);
-            var meshes = FilterFamilyDecorativeLineMeshes(e, bcGeom.BuildMeshes());
+            ProcessGeo(doc, symbolGeom, symbolTypeGeom, Transform.Identity, isTopography, isPlanting, (plumbingFixture && exportOptions.PlumbingLightweightMesh) || lightFamilyMesh, e);
+            var meshes = FilterFamilyDecorativeLineMeshes(e, symbolTypeGeom.BuildMeshes());
             if (meshes == null || meshes.Count == 0)
             {
                 return null;
