@@ -490,7 +490,7 @@ namespace BeldeVel
             {
                 // The 90-second deadline is set only for the solid-face pass, which is the only
                 // pass here that calls CheckGeometryTimeBudget.
-                data.GeometryDeadlineUtcTicks = DateTime.UtcNow.AddMilliseconds(90000).Ticks;
+                data.GeometryDeadlineUtcTicks = DateTime.UtcNow.AddMilliseconds(RevitTopographyProcessGeoTimeBudgetMs).Ticks;
                 ProcessRevitTopographySolidFaces(doc, geo, data, vertexMap, Transform.Identity, element);
             }
 

@@ -737,7 +737,7 @@ namespace BeldeVel
                             // bypasses the fallback branch.
                             if (isFloorCeilingOrRoofHost
                                 && !IsSlabOrCeilingHostRequiringRealGeometry(element)
-                                && topoGeomMs > 30000L)
+                                && topoGeomMs > FloorLikeHostResolveTimeBudgetMs)
                             {
                                 geometry = null;
                                 exportAbortedByTimeBudget = true;
