@@ -8,7 +8,6 @@
 using System;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using System.Windows.Media.Imaging;
 using System.IO;

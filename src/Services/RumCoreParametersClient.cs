@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using Newtonsoft.Json.Linq;
-using BeldeVel.Models;
 
 namespace BeldeVel.Services
 {

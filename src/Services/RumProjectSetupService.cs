@@ -10,7 +10,6 @@ using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BeldeVel.Models;
-using BeldeVel.Services;
 
 namespace BeldeVel.Services
 {

@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using BeldeVel.Models;
 using BeldeVel.UI;
 
 namespace BeldeVel.Services

@@ -2,9 +2,6 @@
  * Defines a static Attach entry point that receives the running UI application.
  */
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
-using Newtonsoft.Json.Linq;
-using BeldeVel.UI;
 
 namespace BeldeVel.Services
 {

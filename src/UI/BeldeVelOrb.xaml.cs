@@ -2,7 +2,6 @@
  * Decorative orb control whose layered ellipses and named scale transforms are declared in its
  * XAML.
  */
-using System.Windows;
 using System.Windows.Controls;
 
 namespace BeldeVel.UI

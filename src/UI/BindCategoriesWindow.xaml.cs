@@ -4,7 +4,6 @@
  * properties after ShowDialog returns true.
  */
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;

@@ -7,8 +7,6 @@
 using Autodesk.Revit.UI;
 using System.Collections.ObjectModel;
 using System.Windows;
-using System.Windows.Controls;
-using BeldeVel.Models;
 using BeldeVel.Services;
 
 namespace BeldeVel.UI

@@ -5,10 +5,7 @@
  * to a handler declared here.
  */
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Baml2006;
 using System.Windows.Input;
-using System.Xaml;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
