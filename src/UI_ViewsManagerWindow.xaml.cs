@@ -13,14 +13,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using System.Resources;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RUM.Models;
 using BeldeVel.Services;
-using BeldeVel.UI;
 
 namespace BeldeVel
 {

@@ -6,7 +6,6 @@
  */
 #nullable disable
 using System.Windows;
-using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BeldeVel.Services;

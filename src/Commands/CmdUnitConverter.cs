@@ -4,7 +4,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using BeldeVel.UI;
 
 namespace BeldeVel.Commands
 {
