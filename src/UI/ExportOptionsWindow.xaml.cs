@@ -18,7 +18,6 @@ using Autodesk.Revit.UI;
 using Forms = System.Windows.Forms;
 using BeldeVel.Models;
 using BeldeVel.Services;
-using StackPanel = System.Windows.Controls.StackPanel;
 
 namespace BeldeVel.UI
 {
