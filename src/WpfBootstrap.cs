@@ -1,5 +1,5 @@
 /*
- * Ensures one WPF Application object exists before an add-in window is built; the converter window
+ * Ensures one WPF Application object exists before an add-in window is built; every add-in window
  * calls PrepareRumWindow first.
  */
 using System.Windows;

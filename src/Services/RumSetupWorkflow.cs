@@ -665,8 +665,8 @@ namespace BeldeVel.Services
             var info = doc.ProjectInformation;
             foreach (var (bip, name) in RumProjectSetupService.BuiltinProjectInformationPairs)
             {
-                var bip2 = RumProjectSetupService.ResolveProjectInformationParameter(info, bip, name);
-                if (bip2 == null)
+                var parameter = RumProjectSetupService.ResolveProjectInformationParameter(info, bip, name);
+                if (parameter == null)
                 {
                     return false;
                 }
