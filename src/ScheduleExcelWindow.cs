@@ -96,8 +96,8 @@ namespace BeldeVel
 
         private static void ExportScheduleToXlsx(ViewSchedule schedule, string path)
         {
-            var td = schedule.GetTableData();
-            var budget = new[] { SectionType.Header };
+            var tableData = schedule.GetTableData();
+            var headerSections = new[] { SectionType.Header };
 
             using var wb = new XLWorkbook();
             var ws = wb.Worksheets.Add("Schedule");
@@ -105,9 +105,9 @@ namespace BeldeVel
             // right below the last header row. For example, two header rows put body row 0 on
             // sheet row 3.
             int r = 1;
-            foreach (var section in budget)
+            foreach (var section in headerSections)
             {
-                var sec = td.GetSectionData(section);
+                var sec = tableData.GetSectionData(section);
                 // A missing or empty section is skipped without using up a sheet row.
                 if (sec == null || sec.NumberOfRows == 0 || sec.NumberOfColumns == 0)
                     continue;
@@ -125,7 +125,7 @@ namespace BeldeVel
                 }
             }
 
-            var body = td.GetSectionData(SectionType.Body);
+            var body = tableData.GetSectionData(SectionType.Body);
             if (body != null && body.NumberOfRows > 0 && body.NumberOfColumns > 0)
             {
                 for (int i = 0; i < body.NumberOfRows; i++)

@@ -298,7 +298,7 @@ namespace BeldeVel
                 // The copied list holds the same row objects the grid shows, so values the engine
                 // sets on them become visible after the grid refresh below. Nothing is written to
                 // the model here.
-                RenumberEngine.Propose_SimplePrefix(Rows.ToList(), prefix, start, pad);
+                RenumberEngine.ProposeSimplePrefix(Rows.ToList(), prefix, start, pad);
                 StatusText = T("Vista previa generada.", "Preview generated.");
                 SheetsGrid.Items.Refresh();
                 NotifySheetSelectionStats();

@@ -345,11 +345,11 @@ namespace BeldeVel
                 if (!string.IsNullOrWhiteSpace(q))
                 {
                     // Filtro simple contains (case-insensitive)
-                    var qq = q.ToLowerInvariant();
-                    bool match = (r.ViewName ?? string.Empty).ToLowerInvariant().Contains(qq)
-                                 || (r.ViewType ?? string.Empty).ToLowerInvariant().Contains(qq)
-                                 || (r.SheetInfo ?? string.Empty).ToLowerInvariant().Contains(qq)
-                                 || (r.ProposedName ?? string.Empty).ToLowerInvariant().Contains(qq);
+                    var needle = q.ToLowerInvariant();
+                    bool match = (r.ViewName ?? string.Empty).ToLowerInvariant().Contains(needle)
+                                 || (r.ViewType ?? string.Empty).ToLowerInvariant().Contains(needle)
+                                 || (r.SheetInfo ?? string.Empty).ToLowerInvariant().Contains(needle)
+                                 || (r.ProposedName ?? string.Empty).ToLowerInvariant().Contains(needle);
 
                     if (!match)
                         continue;
@@ -522,11 +522,11 @@ namespace BeldeVel
                 // affected view names are listed in an information box.
                 if (conversionResult.ViewsWithOmittedElements.Any())
                 {
-                    var viewsConOmision = string.Join(", ", conversionResult.ViewsWithOmittedElements);
+                    var viewsWithOmissions = string.Join(", ", conversionResult.ViewsWithOmittedElements);
                     StatusText = $"Vistas de dibujo creadas: {conversionResult.CreatedCount}. Omitidas: {conversionResult.ViewsWithOmittedElements.Count}.";
                     MessageBox.Show(
                         "No se pudieron copiar algunos elementos 3D a la vista de dibujo.\n" +
-                        "Vistas con omisiones: " + viewsConOmision,
+                        "Vistas con omisiones: " + viewsWithOmissions,
                         WindowTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);

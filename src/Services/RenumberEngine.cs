@@ -8,7 +8,7 @@ namespace BeldeVel.Services;
 
 public static class RenumberEngine
 {
-    public static void Propose_SimplePrefix(List<SheetRow> rows, string prefix, int start, int pad)
+    public static void ProposeSimplePrefix(List<SheetRow> rows, string prefix, int start, int pad)
     {
         prefix = (prefix ?? "").Trim();
         var sel = rows.Where(r => r.Selected).OrderBy(r => r.CurrentNumber).ToList();

@@ -23,7 +23,7 @@ namespace BeldeVel.Tests
             rows.Single(r => r.CurrentNumber == "103").Selected = false;
             rows.Single(r => r.CurrentNumber == "101").ProposedName = "Planta baja";
 
-            RenumberEngine.Propose_SimplePrefix(rows, " A ", 7, 3);
+            RenumberEngine.ProposeSimplePrefix(rows, " A ", 7, 3);
             SheetsApplyEngine.ApplyRenumberAndRename(doc, rows);
 
             var byName = doc.Elements.OfType<ViewSheet>().ToDictionary(s => s.Name, s => s.SheetNumber);
