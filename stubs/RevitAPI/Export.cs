@@ -1,6 +1,5 @@
 // Stand-in for the Revit API: the host-object, family, MEP, material and site types that the export
 // command reads. Only what the add-in calls; geometry is whatever code or tests put in.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
