@@ -68,15 +68,15 @@ namespace BeldeVel
                 }
 
                 RumExportOptions options = optionsWindow.Options;
-                // The groups notice appears only when the document contains group instances or
-                // group types. Declining it cancels the export before the progress window opens.
-                TryGetRevitGroupInstanceCounts(doc, out int groupInstancesCount, out int groupTypesCount);
-                if (groupInstancesCount > 0 || groupTypesCount > 0)
+                // The groups notice appears only when the document contains model or detail
+                // groups. Declining it cancels the export before the progress window opens.
+                TryGetRevitGroupInstanceCounts(doc, out int modelGroupCount, out int detailGroupCount);
+                if (modelGroupCount > 0 || detailGroupCount > 0)
                 {
                     ExportGroupsNoticeWindow groupsNoticeWindow = new ExportGroupsNoticeWindow(
                         commandData.Application,
-                        groupInstancesCount,
-                        groupTypesCount);
+                        modelGroupCount,
+                        detailGroupCount);
                     if (groupsNoticeWindow.ShowDialog() != true)
                     {
                         return Result.Cancelled;
@@ -177,7 +177,7 @@ namespace BeldeVel
                 FilteredElementCollector collector = new FilteredElementCollector(doc)
                     .WhereElementIsNotElementType();
 
-                Stopwatch sw = Stopwatch.StartNew();
+                Stopwatch totalStopwatch = Stopwatch.StartNew();
                 Stopwatch collectFilterSw = Stopwatch.StartNew();
                 var elementsList = new List<Element>();
                 var seenIds = new HashSet<ElementId>();
@@ -227,19 +227,19 @@ namespace BeldeVel
                     _exportVertexNormalDecimals = 1;
                     if (balancedLargeModelSpeedMode)
                     {
-                        geometryMeshVerticesPerIteration = System.Math.Min(geometryMeshVerticesPerIteration, 1100);
-                        geometryMeshTrianglesPerIteration = System.Math.Min(geometryMeshTrianglesPerIteration, 72000);
+                        geometryMeshVerticesPerIteration = Math.Min(geometryMeshVerticesPerIteration, 1100);
+                        geometryMeshTrianglesPerIteration = Math.Min(geometryMeshTrianglesPerIteration, 72000);
                     }
                     else
                     {
-                        geometryMeshVerticesPerIteration = System.Math.Min(geometryMeshVerticesPerIteration, 4200);
-                        geometryMeshTrianglesPerIteration = System.Math.Min(geometryMeshTrianglesPerIteration, 190000);
+                        geometryMeshVerticesPerIteration = Math.Min(geometryMeshVerticesPerIteration, 4200);
+                        geometryMeshTrianglesPerIteration = Math.Min(geometryMeshTrianglesPerIteration, 190000);
                     }
                 }
                 else if (totalElements >= 1200)
                 {
-                    geometryMeshTrianglesPerIteration = System.Math.Min(geometryMeshTrianglesPerIteration, 220000);
-                    geometryMeshVerticesPerIteration = System.Math.Min(geometryMeshVerticesPerIteration, 4800);
+                    geometryMeshTrianglesPerIteration = Math.Min(geometryMeshTrianglesPerIteration, 220000);
+                    geometryMeshVerticesPerIteration = Math.Min(geometryMeshVerticesPerIteration, 4800);
                 }
 
                 // Código y tipología del proyecto desde el documento
@@ -373,7 +373,7 @@ namespace BeldeVel
                     displayIdx++;
                     Element element = workItem.Element;
                     Document hostDoc = workItem.Document;
-                    long idInt = workItem.FederatedElementId;
+                    long federatedId = workItem.FederatedElementId;
                     string linkTag = workItem.LinkSlot > 0 ? "[Enlace] " : string.Empty;
                     // Openings, voids, shafts, line elements and area elements are counted as
                     // having no geometry and skipped before any metadata or trace line is written
@@ -396,7 +396,7 @@ namespace BeldeVel
                     {
                         uiGeometryMsgSw.Restart();
                         ui.UpdateMessage(
-                            $"Geometría · en curso: {linkTag}{category} · {instanceName} · Id {idInt} · " +
+                            $"Geometría · en curso: {linkTag}{category} · {instanceName} · Id {federatedId} · " +
                             $"cola {displayIdx}/{totalElements}");
                         string geometryEtaLine = BuildGeometryEtaLine(geometryStageSw, displayIdx, totalElements);
                         ui.UpdateProgress(displayIdx / (double)Math.Max(totalElements, 1), geometryEtaLine);
@@ -410,7 +410,7 @@ namespace BeldeVel
                             "start",
                             displayIdx,
                             totalElements,
-                            idInt,
+                            federatedId,
                             category,
                             instanceName,
                             null);
@@ -423,7 +423,7 @@ namespace BeldeVel
                     {
                     // Invariant culture keeps the key identical to the id string used in the
                     // timeout removal further down.
-                    string idStr = idInt.ToString(CultureInfo.InvariantCulture);
+                    string idStr = federatedId.ToString(CultureInfo.InvariantCulture);
                     var elemMeta = new RumElementMeta
                     {
                         name = element.Name,
@@ -552,14 +552,14 @@ namespace BeldeVel
                     // the Fast preset and topography skip the Fine-detail retries, and lighting and
                     // lightweight MEP families skip them also where
                     // ShouldRetryGeometryInFineDetail does not allow them.
-                    bool retryFineAndSolidsForElement = geometryCoarse;
+                    bool skipFineDetailRetriesForElement = geometryCoarse;
                     bool useLightweightPlumbingFixturePreset = isPlumbingFixtureElement
                         && options.PlumbingLightweightMesh
                         && options.GeometryPreset != RumGeometryExportPreset.Fine;
                     if (isTopographyElement)
                     {
                         geometryOptionsForElement = CreateGeometryOptions(false, ViewDetailLevel.Coarse);
-                        retryFineAndSolidsForElement = true;
+                        skipFineDetailRetriesForElement = true;
                     }
                     else if (isPlumbingFixtureElement)
                     {
@@ -571,12 +571,12 @@ namespace BeldeVel
                                 RumGeometryExportPreset.Fine => ViewDetailLevel.Fine,
                                 _ => ViewDetailLevel.Medium,
                             });
-                        retryFineAndSolidsForElement = geometryCoarse;
+                        skipFineDetailRetriesForElement = geometryCoarse;
                     }
                     else if (useLightweightFamilyTessellationBudget || isLightingFixtureHostElement)
                     {
                         geometryOptionsForElement = CreateGeometryOptions(false, ViewDetailLevel.Medium);
-                        retryFineAndSolidsForElement = geometryCoarse || !ShouldRetryGeometryInFineDetail(element, options.GeometryPreset);
+                        skipFineDetailRetriesForElement = geometryCoarse || !ShouldRetryGeometryInFineDetail(element, options.GeometryPreset);
                     }
 
                     bool isStructuralProfileElement = IsStructuralProfileElement(element);
@@ -587,27 +587,27 @@ namespace BeldeVel
                     // excludes them from the relaxed budget, switches them to lightweight
                     // tessellation, and, unless they are plumbing fixtures, sets Medium detail
                     // with retry on.
-                    bool balancedPreserveDoorMepFamilyDetail = balancedLargeModelSpeedMode
+                    bool balancedLightenDoorMepFamilyDetail = balancedLargeModelSpeedMode
                         && isDoorMepOrFurnitureDetailElement
                         && !isStructuralProfileElement
                         && !requiresFullDetailFamilyGeometry;
-                    if (balancedPreserveDoorMepFamilyDetail)
+                    if (balancedLightenDoorMepFamilyDetail)
                     {
                         isDoorMepOrFurnitureDetailElement = false;
                         useLightweightFamilyTessellationBudget = true;
                         if (!isPlumbingFixtureElement)
                         {
                             geometryOptionsForElement = CreateGeometryOptions(false, ViewDetailLevel.Medium);
-                            retryFineAndSolidsForElement = true;
+                            skipFineDetailRetriesForElement = true;
                         }
                     }
 
-                    bool isMechOrGenericFamilyDetailElement = IsMepFittingHighMeshBudgetElement(element);
-                    bool isMepCurveStructuralHighMeshBudget = IsMepCurveHighMeshBudgetElement(element);
+                    bool isMepFittingHighMeshBudgetElement = IsMepFittingHighMeshBudgetElement(element);
+                    bool isMepCurveHighMeshBudgetElement = IsMepCurveHighMeshBudgetElement(element);
                     bool applyRelaxedMeshBudget = isStructuralProfileElement
                         || isDoorMepOrFurnitureDetailElement
-                        || isMechOrGenericFamilyDetailElement
-                        || isMepCurveStructuralHighMeshBudget;
+                        || isMepFittingHighMeshBudgetElement
+                        || isMepCurveHighMeshBudgetElement;
                     bool usePlumbingFixtureMeshBudget = isPlumbingFixtureElement && !useLightweightPlumbingFixturePreset;
                     // In speed mode the relaxed budget survives only for full-detail families or
                     // plumbing fixtures on their own budget. Outside speed mode, any of the four
@@ -626,7 +626,7 @@ namespace BeldeVel
                                 ref meshTrianglesPerIterationForElement);
                         }
 
-                        if (isMechOrGenericFamilyDetailElement || isMepCurveStructuralHighMeshBudget)
+                        if (isMepFittingHighMeshBudgetElement || isMepCurveHighMeshBudgetElement)
                         {
                             ApplyMepFittingMeshBudgets(
                                 ref meshVerticesPerIterationForElement,
@@ -719,25 +719,25 @@ namespace BeldeVel
                             if (isTopographyElement)
                             {
                                 ui.UpdateMessage(
-                                    $"Geometría · topografía en curso (puede tardar 1–3 min) · Id {idInt} · cola {displayIdx}/{totalElements}");
+                                    $"Geometría · topografía en curso (puede tardar 1–3 min) · Id {federatedId} · cola {displayIdx}/{totalElements}");
                                 ui.UpdateProgress(displayIdx / (double)Math.Max(totalElements, 1), BuildGeometryEtaLine(geometryStageSw, displayIdx, totalElements));
                                 DoEvents();
                             }
 
-                            Stopwatch topoGeomSw = Stopwatch.StartNew();
+                            Stopwatch geometryFetchSw = Stopwatch.StartNew();
                             geometry = ResolveElementGeometryForExport(
                                 element,
                                 geometryOptionsForElement,
-                                retryFineAndSolidsForElement,
+                                skipFineDetailRetriesForElement,
                                 options.GeometryPreset);
-                            long topoGeomMs = topoGeomSw.ElapsedMilliseconds;
+                            long geometryFetchMs = geometryFetchSw.ElapsedMilliseconds;
                             // For floor, ceiling and roof hosts that do not require real geometry,
                             // a fetch taking more than 30000 ms is discarded. Such an element then
                             // exports no meshes rather than a fallback, because the aborted flag
                             // bypasses the fallback branch.
                             if (isFloorCeilingOrRoofHost
                                 && !IsSlabOrCeilingHostRequiringRealGeometry(element)
-                                && topoGeomMs > FloorLikeHostResolveTimeBudgetMs)
+                                && geometryFetchMs > FloorLikeHostResolveTimeBudgetMs)
                             {
                                 geometry = null;
                                 exportAbortedByTimeBudget = true;
@@ -871,12 +871,12 @@ namespace BeldeVel
 
                         if (exportedAsClickableBoundingBoxPlaceholder)
                         {
-                            boundingBoxOnlySummaryLines.Add($"{category} · {instanceName} · Id {idInt}");
+                            boundingBoxOnlySummaryLines.Add($"{category} · {instanceName} · Id {federatedId}");
                         }
 
                         geomElem = new RumElementGeom
                         {
-                            id = idInt,
+                            id = federatedId,
                             meshes = meshes
                         };
                     }
@@ -892,14 +892,14 @@ namespace BeldeVel
                     catch (Exception ex) when (IsSpecificViewException(ex))
                     {
                         exportedThisElement = false;
-                        meta.by_element_id?.Remove(idInt.ToString(CultureInfo.InvariantCulture));
+                        meta.by_element_id?.Remove(federatedId.ToString(CultureInfo.InvariantCulture));
                         skippedBySpecificViewCount++;
                         noGeometryCount++;
                     }
                     catch (Exception ex)
                     {
                         exportedThisElement = false;
-                        meta.by_element_id?.Remove(idInt.ToString(CultureInfo.InvariantCulture));
+                        meta.by_element_id?.Remove(federatedId.ToString(CultureInfo.InvariantCulture));
                         string msgEx = ex.Message ?? string.Empty;
                         // Long messages are cut to 217 characters plus "..." for 220 in total. A
                         // 500-character message therefore shows its first 217 characters.
@@ -907,7 +907,7 @@ namespace BeldeVel
                         {
                             msgEx = msgEx.Substring(0, 217) + "...";
                         }
-                        elementsWithExceptions.Add($"{category} · {instanceName} · Id {idInt}: {msgEx}");
+                        elementsWithExceptions.Add($"{category} · {instanceName} · Id {federatedId}: {msgEx}");
                         noGeometryCount++;
                     }
                     finally
@@ -923,7 +923,7 @@ namespace BeldeVel
                         "done",
                         displayIdx,
                         totalElements,
-                        idInt,
+                        federatedId,
                         category,
                         instanceName,
                         elementGeometryStopwatch.Elapsed.TotalSeconds);
@@ -948,14 +948,14 @@ namespace BeldeVel
                         && elementGeometryStopwatch.Elapsed.TotalSeconds > elementOmittedAfterSeconds
                         && !(element is Floor))
                     {
-                        string timeoutLine = idInt.ToString(CultureInfo.InvariantCulture);
+                        string timedOutId = federatedId.ToString(CultureInfo.InvariantCulture);
                         geomElem = null;
-                        if (meta.by_element_id != null && meta.by_element_id.ContainsKey(timeoutLine))
+                        if (meta.by_element_id != null && meta.by_element_id.ContainsKey(timedOutId))
                         {
-                            meta.by_element_id.Remove(timeoutLine);
+                            meta.by_element_id.Remove(timedOutId);
                         }
 
-                        elementsWithTimeout.Add($"{category} · {instanceName} · Id {idInt} · {elementGeometryStopwatch.Elapsed.TotalSeconds:F1}s (> {elementOmittedAfterSeconds:F0}s)");
+                        elementsWithTimeout.Add($"{category} · {instanceName} · Id {federatedId} · {elementGeometryStopwatch.Elapsed.TotalSeconds:F1}s (> {elementOmittedAfterSeconds:F0}s)");
                         noGeometryCount++;
                         continue;
                     }
@@ -968,7 +968,7 @@ namespace BeldeVel
                     }
                     else if (exportedThisElement && elementGeometryStopwatch.Elapsed.TotalSeconds >= slowElementSeconds)
                     {
-                        slowElements.Add($"{category} · {instanceName} · Id {idInt} · {elementGeometryStopwatch.Elapsed.TotalSeconds:F1}s (índice en cola {displayIdx}/{totalElements})");
+                        slowElements.Add($"{category} · {instanceName} · Id {federatedId} · {elementGeometryStopwatch.Elapsed.TotalSeconds:F1}s (índice en cola {displayIdx}/{totalElements})");
                     }
                 }
                 }
@@ -1108,7 +1108,7 @@ namespace BeldeVel
                     }
                 }
 
-                sw.Stop();
+                totalStopwatch.Stop();
 
                 string presetDesc = options.GeometryPreset switch
                 {
@@ -1116,7 +1116,7 @@ namespace BeldeVel
                     RumGeometryExportPreset.Fine => "fina",
                     _ => "equilibrada"
                 };
-                string totalDuration = FormatExportEtaSeconds(sw.Elapsed.TotalSeconds);
+                string totalDuration = FormatExportEtaSeconds(totalStopwatch.Elapsed.TotalSeconds);
                 string detailTimings = $"Duración total ~{totalDuration}. " +
                     $"Preset geometría: {presetDesc}. " +
                     $"Detalle (s): " +
@@ -1124,7 +1124,7 @@ namespace BeldeVel
                     $"Preparación metadatos={metadataSw.Elapsed.TotalSeconds:F1}, " +
                     $"Geometría={geometryStageSw.Elapsed.TotalSeconds:F1}, " +
                     $"Escritura={writeSw.Elapsed.TotalSeconds:F1}, " +
-                    $"Total={sw.Elapsed.TotalSeconds:F1}";
+                    $"Total={totalStopwatch.Elapsed.TotalSeconds:F1}";
                 if (!string.IsNullOrEmpty(geomTracePath))
                 {
                     detailTimings += " · Traza geometría: " + geomTracePath;
