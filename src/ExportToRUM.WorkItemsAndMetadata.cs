@@ -206,7 +206,7 @@ namespace BeldeVel
 
                 // The total transform places linked coordinates in host coordinates; every element
                 // of this link shares it.
-                var combined = link.GetTotalTransform();
+                var linkTransform = link.GetTotalTransform();
                 var sourceFile = GetSourceFileName(linkedDoc);
 
                 // Linked elements go through the same view-specific and filter checks as inserts,
@@ -251,7 +251,7 @@ namespace BeldeVel
                     workItems.Add(new ExportGeometryWorkItem(
                         element,
                         linkedDoc,
-                        combined,
+                        linkTransform,
                         sourceFile,
                         slotIndex,
                         federatedElementId));
@@ -452,7 +452,7 @@ namespace BeldeVel
 
                 if (!string.IsNullOrWhiteSpace(value))
                 {
-                    dict[paramName] = value ?? string.Empty;
+                    dict[paramName] = value;
                 }
             }
             catch
@@ -569,12 +569,12 @@ namespace BeldeVel
 
                 // These are plain case-sensitive substring checks, so "Area" also matches names
                 // such as "Area Bruta" but not "area".
-                var isVolumeLengthWeight =
+                var isVolumeAreaLengthWeight =
                     name.Contains("Volumen") || name.Contains("Area") || name.Contains("Longitud") || name.Contains("Peso");
 
                 var isForced = name.StartsWith("RUM_");
 
-                if (!(isIdentity || isGeometry || isPhasing || isVolumeLengthWeight || isForced))
+                if (!(isIdentity || isGeometry || isPhasing || isVolumeAreaLengthWeight || isForced))
                     continue;
 
                 // RUM_ parameters are kept even without a value, so every RUM_ key an element has
@@ -1041,14 +1041,14 @@ namespace BeldeVel
         private void DoEvents()
         {
             DispatcherFrame frame = new DispatcherFrame();
-            System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Windows.Threading.DispatcherOperationCallback(delegate (object f)
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new DispatcherOperationCallback(delegate (object f)
             {
                 ((DispatcherFrame)f).Continue = false;
                 return null;
             }), frame);
             // PushFrame blocks until the queued callback sets Continue to false, which happens
             // only after the higher-priority work ahead of it has run.
-            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            Dispatcher.PushFrame(frame);
         }
 
         /// <summary>
