@@ -540,7 +540,7 @@ namespace BeldeVel
                         && !isFloorElement
                         && (isWallLikeElement
                             || isCurtainWallElement
-                            || element is Autodesk.Revit.DB.Ceiling
+                            || element is Ceiling
                             || element is RoofBase);
                     bool exportAbortedByTimeBudget = false;
                     bool isMepEquipmentElement = IsMechanicalElectricalPlumbingEquipmentElement(element);
