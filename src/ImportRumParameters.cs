@@ -111,7 +111,7 @@ namespace BeldeVel
 
                 return Result.Succeeded;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Errors while closing are swallowed so the original exception is the one
                 // reported.

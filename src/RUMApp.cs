@@ -221,7 +221,7 @@ namespace BeldeVel
         /// <summary>
         /// Engancha el servicio de avisos del registro de tiempo cuando Revit termina de inicializarse
         /// </summary>
-        private static void OnApplicationInitialized(object sender, System.EventArgs e)
+        private static void OnApplicationInitialized(object sender, EventArgs e)
         {
             try
             {
@@ -282,7 +282,7 @@ namespace BeldeVel
 
             if (physicalPath != null)
             {
-                var physicalImage = new System.Windows.Media.Imaging.BitmapImage();
+                var physicalImage = new BitmapImage();
                 physicalImage.BeginInit();
                 physicalImage.UriSource = new Uri(physicalPath, UriKind.Absolute);
                 // OnLoad decodes the whole file during EndInit so the file is not held open
@@ -321,7 +321,7 @@ namespace BeldeVel
                 {
                     if (stream != null)
                     {
-                        var image = new System.Windows.Media.Imaging.BitmapImage();
+                        var image = new BitmapImage();
                         image.BeginInit();
                         image.StreamSource = stream;
                         image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;

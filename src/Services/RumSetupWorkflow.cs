@@ -394,7 +394,7 @@ namespace BeldeVel.Services
         /// of three marker phrases or, when no such note exists, adds the backdrop and creates a
         /// new note.
         /// </summary>
-        public static void EnsureInstructionText(Document doc, ViewSheet sheet, Action<string> statusCallback, BeldeVel.Models.RumProjectSetupInfo setupInfo, UIApplication uiapp)
+        public static void EnsureInstructionText(Document doc, ViewSheet sheet, Action<string> statusCallback, RumProjectSetupInfo setupInfo, UIApplication uiapp)
         {
             var baseText = RumOnboardingContentBuilder.BuildContent(RumOnboardingContentBuilder.GetDefaultPlugins());
             var text = ApplyProjectRegister(baseText, setupInfo, doc, uiapp);
@@ -1061,7 +1061,7 @@ namespace BeldeVel.Services
         /// </summary>
         private static string ApplyProjectRegister(
             string baseText,
-            BeldeVel.Models.RumProjectSetupInfo setupInfo,
+            RumProjectSetupInfo setupInfo,
             Document doc,
             UIApplication uiapp)
         {

@@ -25,7 +25,7 @@ namespace BeldeVel.UI
     {
         private readonly UIApplication _uiapp;
         private readonly UIDocument _uidoc;
-        private readonly Autodesk.Revit.DB.Document _doc;
+        private readonly Document _doc;
         private readonly ProjectParameterService _service;
 
         /// <summary>

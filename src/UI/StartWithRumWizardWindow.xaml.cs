@@ -26,7 +26,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace BeldeVel.UI{
-public partial class StartWithRumWizardWindow : System.Windows.Window
+public partial class StartWithRumWizardWindow : Window
     {
         /// <summary>
         /// Revit application handle, used to parent this window and passed to the setup applier.
@@ -133,7 +133,7 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
             var uri = e.Uri;
             if (string.IsNullOrWhiteSpace(uri)) return;
 
-            var popup = new System.Windows.Window
+            var popup = new Window
             {
                 Title = "RÜM — autorización",
                 Width = 720,
@@ -351,7 +351,7 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
             return item.DisplayLabel.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private void ProjectSearchBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void ProjectSearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             _projectView?.Refresh();
         }
@@ -576,9 +576,9 @@ public partial class StartWithRumWizardWindow : System.Windows.Window
         /// Returns the item content, or the combo text when no ComboBoxItem is selected, and an
         /// empty string for null. This means callers never get null and StartsWith cannot throw.
         /// </summary>
-        private static string GetSelectedComboText(System.Windows.Controls.ComboBox combo)
+        private static string GetSelectedComboText(ComboBox combo)
         {
-            if (combo?.SelectedItem is System.Windows.Controls.ComboBoxItem item)
+            if (combo?.SelectedItem is ComboBoxItem item)
             {
                 return item.Content?.ToString() ?? string.Empty;
             }
