@@ -287,7 +287,7 @@ namespace BeldeVel
                 physicalImage.UriSource = new Uri(physicalPath, UriKind.Absolute);
                 // OnLoad decodes the whole file during EndInit so the file is not held open
                 // afterwards. Freeze makes the image immutable and usable from any thread.
-                physicalImage.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                physicalImage.CacheOption = BitmapCacheOption.OnLoad;
                 physicalImage.EndInit();
                 physicalImage.Freeze();
                 return NormalizeIcon(physicalImage, targetSize);
@@ -324,7 +324,7 @@ namespace BeldeVel
                         var image = new BitmapImage();
                         image.BeginInit();
                         image.StreamSource = stream;
-                        image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                        image.CacheOption = BitmapCacheOption.OnLoad;
                         image.EndInit();
                         image.Freeze();
                         return NormalizeIcon(image, targetSize);
